@@ -426,7 +426,7 @@ public sealed class MailApi {
       }
       if (r.Content.Headers.ContentLength is { } len && len > maxBytes)
         throw new ApiException(413, "too_large");
-      await using var stream = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+      using var stream = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
       using var ms = new MemoryStream();
       var buf = new byte[81920];
       int n;

@@ -1,0 +1,105 @@
+using System.Text.Json.Nodes;
+using GalroDex.Core.Api;
+using GalroDex.Core.Mail;
+using GalroDex.Core.Store;
+using GalroDex.Core.Util;
+
+namespace GalroDex.Tests;
+
+public class RuleTests
+{
+    static FullMail Mail(string from, string[] to, string[] cc, string[]? replyTo = null) => new()
+    {
+        Mail = new MailItem { FromAddr = from },
+        To = to.Select(a => new Address("", a)).ToList(),
+        Cc = cc.Select(a => new Address("", a)).ToList(),
+        ReplyTo = (replyTo ?? []).Select(a => new Address("", a)).ToList(),
+    };
+
+    [Fact]
+    public void ReplyRecipients()
+    {
+        var other = Mail("lena@x.test", ["me@x.test", "omar@x.test"], ["Me@X.test", "kim@x.test"], ["list@x.test"]);
+        Assert.Equal(("list@x.test", ""), Pair(MailText.ReplyRecipients(other, "me@x.test", false)));
+        Assert.Equal(("list@x.test", "omar@x.test,kim@x.test"), Pair(MailText.ReplyRecipients(other, "me@x.test", true)));
+        var mine = Mail("me@x.test", ["omar@x.test"], ["kim@x.test"]);
+        Assert.Equal(("omar@x.test", ""), Pair(MailText.ReplyRecipients(mine, "me@x.test", false)));
+        var noTo = Mail("me@x.test", [], ["kim@x.test", "raj@x.test"]);
+        Assert.Equal(("kim@x.test", "raj@x.test"), Pair(MailText.ReplyRecipients(noTo, "me@x.test", true)));
+    }
+
+    static (string, string) Pair((List<string> To, List<string> Cc) r) => (string.Join(",", r.To), string.Join(",", r.Cc));
+
+    [Fact]
+    public void Subjects()
+    {
+        Assert.Equal("Re: Plan", MailText.ReplySubject(" Plan "));
+        Assert.Equal("RE: Plan", MailText.ReplySubject("RE: Plan"));
+        Assert.Equal("Fw: Plan", MailText.ForwardSubject("Fw: Plan"));
+        Assert.Equal("Fwd: Re: Plan", MailText.ForwardSubject("Re: Plan"));
+    }
+
+    [Fact]
+    public void AddressSplitting()
+    {
+        Assert.Equal(["\"Park, Lena\" <lena@x.test>", "omar@x.test", "kim@x.test", "raj@x.test"],
+            MailText.SplitAddresses("\"Park, Lena\" <lena@x.test>, omar@x.test; kim@x.test raj@x.test"));
+        Assert.Equal(["Lena Park"], MailText.SplitAddresses("Lena Park"));
+        Assert.True(MailText.IsAddress("Lena <lena@x.test>"));
+        Assert.False(MailText.IsAddress("lena@x"));
+    }
+
+    [Fact]
+    public void HtmlToText()
+    {
+        Assert.Equal("Hi & bye\n\n- one\n- two\n\nend",
+            MailText.HtmlToText("<html><head><title>T</title><style>p{}</style></head><p>Hi &amp;&nbsp;bye</p><ul><li>one<li>two</ul><!-- x --><br>end"));
+        Assert.Equal("<p>a<br>b</p><p>c &lt;d&gt;</p>", MailText.ToHtml("a\r\nb\r\n\r\nc <d>"));
+    }
+
+    [Fact]
+    public void SafeFileNames()
+    {
+        Assert.Equal("a_b_c_.txt", MailText.SafeFileName("a/b:c?.txt", "f"));
+        Assert.Equal("_con.txt", MailText.SafeFileName("con.txt", "f"));
+        Assert.Equal(150, MailText.SafeFileName(new string('x', 200), "f").Length);
+        Assert.Equal("f", MailText.SafeFileName(" .. ", "f"));
+    }
+
+    [Fact]
+    public void TheLogScrubsQueriesCookiesAndAddresses()
+    {
+        Assert.Equal("GET /messages?... officially_session=***; ***@galrodex.test",
+            FileLog.Scrub("GET /messages?mailbox=INBOX&q=lena officially_session=abc123; ana.ruiz@galrodex.test"));
+    }
+
+    [Fact]
+    public void ASearchListNeverReachesDisk()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "gdx-cache-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var cache = new MailCache(dir, new PlainProtector());
+            cache.SaveList("all|q=secret", [new MailItem { Key = "a" }]);
+            cache.SaveList("all|", [new MailItem { Key = "b" }]);
+            Assert.Single(Directory.GetFiles(Path.Combine(dir, "lists")));
+            var next = new MailCache(dir, new PlainProtector());
+            Assert.Null(next.List("all|q=secret"));
+            Assert.Equal("b", next.List("all|")!.Single().Key);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void ApiExceptionFlags()
+    {
+        Assert.True(new ApiException(0, "network").Transient);
+        Assert.True(new ApiException(503, "http_503").Transient);
+        Assert.False(new ApiException(500, "http_500").Transient);
+        Assert.True(new ApiException(403, "device_pending").DeviceHeld);
+        Assert.False(new ApiException(403, "pending_changepw").DeviceHeld);
+        Assert.True(new ApiException(409, "dlp_warn").IsDlp);
+        Assert.False(new ApiException(400, "dlp_warn").IsDlp);
+        Assert.Equal("Your admin wants a word.", Friendly.Message(new ApiException(403, "device_pending", new JsonObject { ["message"] = "Your admin wants a word." })));
+    }
+}
