@@ -157,8 +157,8 @@ internal sealed class MainForm : Form
     {
         int w = _listHead.Width;
         int pad = Theme.S(this, 18);
-        _title.Font = Theme.Font(DeviceDpi, 15, FontStyle.Regular, Theme.DisplayFamily);
-        _subtitle.Font = Theme.Font(DeviceDpi, 8.5f);
+        _title.Font = Theme.Font(Theme.Dpi(this), 15, FontStyle.Regular, Theme.DisplayFamily);
+        _subtitle.Font = Theme.Font(Theme.Dpi(this), 8.5f);
         _refresh.Location = new Point(w - pad - _refresh.Width + Theme.S(this, 6), Theme.S(this, 14));
         _title.SetBounds(pad, Theme.S(this, 10), w - pad * 2 - _refresh.Width, Theme.S(this, 30));
         _subtitle.SetBounds(pad, Theme.S(this, 38), w - pad * 2, Theme.S(this, 18));
@@ -230,8 +230,8 @@ internal sealed class MainForm : Form
         _settings.WindowW = r.Width;
         _settings.WindowH = r.Height;
         _settings.WindowMax = WindowState == FormWindowState.Maximized;
-        _settings.SidebarWidth = (int)(_outer.SplitterDistance * 96.0 / DeviceDpi);
-        _settings.ListWidth = (int)(_inner.SplitterDistance * 96.0 / DeviceDpi);
+        _settings.SidebarWidth = (int)(_outer.SplitterDistance * 96.0 / Theme.Dpi(this));
+        _settings.ListWidth = (int)(_inner.SplitterDistance * 96.0 / Theme.Dpi(this));
         _settings.LastScope = _scope.Key;
         _settings.Save();
     }

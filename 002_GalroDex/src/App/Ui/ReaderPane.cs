@@ -1,4 +1,3 @@
-using GalroDex.App.Util;
 using GalroDex.Core.Api;
 using GalroDex.Core.Mail;
 using GalroDex.Core.Util;

@@ -1,4 +1,3 @@
-using GalroDex.App.Util;
 
 namespace GalroDex.App.Ui;
 

@@ -37,7 +37,7 @@ internal sealed class MessageList : RowList
     public List<MailItem> Selected => _items.Where(x => _selected.Contains(x.Key)).ToList();
 
     /// <summary>Replace the list, keeping where the reader scrolled to.</summary>
-    public void SetItems(List<MailItem> items, bool keepScroll = true)
+    public void SetItems(List<MailItem> items, bool keepSelection = true)
     {
         // Same emails, maybe new read/flag states: update rows in place so a
         // change never throws the layout away.
@@ -52,7 +52,7 @@ internal sealed class MessageList : RowList
             return;
         }
 
-        var topKey = keepScroll ? FirstVisibleKey() : null;
+        var topKey = keepSelection ? FirstVisibleKey() : null;
         _items = items;
         var keys = items.Select(x => x.Key).ToHashSet();
         _selected.RemoveWhere(k => !keys.Contains(k));
@@ -63,7 +63,7 @@ internal sealed class MessageList : RowList
             var i = _items.FindIndex(x => x.Key == topKey);
             if (i >= 0) ScrollTo(RowRect(i).Top + ScrollOffset);
         }
-        else if (!keepScroll) ScrollTo(0);
+        else if (!keepSelection) ScrollTo(0);
     }
 
     private string? FirstVisibleKey()
@@ -199,7 +199,7 @@ internal sealed class MessageList : RowList
     protected override void PaintRow(System.Drawing.Graphics g, int i, System.Drawing.Rectangle r, bool hover)
     {
         var p = Theme.P;
-        var dpi = DeviceDpi;
+        var dpi = Theme.Dpi(this);
         if (i >= _items.Count)
         {
             Txt(g, "Loading older emails...", Theme.Font(dpi, 9), r, p.Muted, TextFormatFlags.HorizontalCenter);
@@ -274,7 +274,7 @@ internal sealed class MessageList : RowList
         var p = Theme.P;
         var text = Loading ? "Loading..." : EmptyText;
         if (string.IsNullOrEmpty(text)) return;
-        TextRenderer.DrawText(g, text, Theme.Font(DeviceDpi, 10), new System.Drawing.Rectangle(
+        TextRenderer.DrawText(g, text, Theme.Font(Theme.Dpi(this), 10), new System.Drawing.Rectangle(
             Theme.S(this, 20), Theme.S(this, 60), Width - Theme.S(this, 40), Theme.S(this, 60)), p.Muted,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
     }

@@ -23,7 +23,7 @@ internal sealed class ReaderHeader : Control
     /// <summary>How tall the subject wants to be at this width (up to 3 lines).</summary>
     private int SubjectHeight(int w)
     {
-        var font = Theme.Font(DeviceDpi, 15, family: Theme.DisplayFamily);
+        var font = Theme.Font(Theme.Dpi(this), 15, family: Theme.DisplayFamily);
         var h = TextRenderer.MeasureText(string.IsNullOrEmpty(Subject) ? "X" : Subject, font,
                                          new(Math.Max(50, w), int.MaxValue), Wrap).Height;
         return Math.Min(h, font.Height * 3);
@@ -56,7 +56,7 @@ internal sealed class ReaderHeader : Control
     {
         var p = Theme.P;
         var g = e.Graphics;
-        var dpi = DeviceDpi;
+        var dpi = Theme.Dpi(this);
         g.Clear(p.Reader);
 
         var x = Theme.S(this, 24);

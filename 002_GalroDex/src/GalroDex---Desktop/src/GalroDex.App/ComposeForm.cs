@@ -438,9 +438,9 @@ internal sealed partial class ComposeForm : Form
 
         var gap = Theme.S(this, 8);
 
-        _fromFixed.Font = Theme.Font(DeviceDpi, 9f);
+        _fromFixed.Font = Theme.Font(Theme.Dpi(this), 9f);
 
-        _fromLabel.Font = Theme.Font(DeviceDpi, 9f);
+        _fromLabel.Font = Theme.Font(Theme.Dpi(this), 9f);
 
         _from.Visible = _fromLabel.Visible = _multiFrom;
 
@@ -494,7 +494,7 @@ internal sealed partial class ComposeForm : Form
 
         _note.Visible = hasNote;
 
-        if (hasNote) { _note.Font = Theme.Font(DeviceDpi, 8.5f); _note.SetBounds(m, y - Theme.S(this, 2), w - m * 2, Theme.S(this, 20)); y += Theme.S(this, 22); }
+        if (hasNote) { _note.Font = Theme.Font(Theme.Dpi(this), 8.5f); _note.SetBounds(m, y - Theme.S(this, 2), w - m * 2, Theme.S(this, 20)); y += Theme.S(this, 22); }
 
         _fields.Height = y + Theme.S(this, 4);
 
@@ -750,7 +750,7 @@ internal sealed partial class ComposeForm : Form
 
         var sig = Array.FindIndex(lines, l => l.Trim() is "--" or "-- " or "--\u00A0");
 
-        return string.Join("\n", sig >= 0 ? lines[..sig] : lines).Trim();
+        return string.Join("\n", sig >= 0 ? lines.Take(sig) : lines).Trim();
 
     }
 

@@ -20,7 +20,7 @@ internal static class Installer
     /// </summary>
     public static bool InstallAndStart(ILog log)
     {
-        var source = Environment.ProcessPath ?? throw new InvalidOperationException("no exe path");
+        var source = Application.ExecutablePath ?? throw new InvalidOperationException("no exe path");
         Directory.CreateDirectory(AppInfo.InstallDir);
         // A running copy holds the installed exe; ask it to quit first.
         AskRunningCopyToQuit(log);
@@ -114,7 +114,7 @@ internal static class Installer
         {
             var dir = AppInfo.InstallDir;
             if (!Directory.Exists(dir)) return;
-            var currentExe = Path.GetFullPath(Environment.ProcessPath ?? "");
+            var currentExe = Path.GetFullPath(Application.ExecutablePath ?? "");
             foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
             {
                 if (!string.Equals(Path.GetFullPath(file), currentExe, StringComparison.OrdinalIgnoreCase))
@@ -153,7 +153,7 @@ internal static class Installer
     {
         get
         {
-            var cur = Path.GetFullPath(Environment.ProcessPath ?? "");
+            var cur = Path.GetFullPath(Application.ExecutablePath ?? "");
             var inst = Path.GetFullPath(AppInfo.InstalledExe);
             return string.Equals(cur, inst, StringComparison.OrdinalIgnoreCase);
         }

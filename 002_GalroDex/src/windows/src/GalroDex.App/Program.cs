@@ -16,7 +16,6 @@ static class Program
     {
         bool ArgumentIs(string a) => args.Any(x => string.Equals(x, a, StringComparison.OrdinalIgnoreCase));
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         var log = new FileLog(AppInfo.LogDir);
@@ -27,7 +26,7 @@ static class Program
 
             if (!Installer.IsRunningInstalled && !ArgumentIs("--portable"))
             {
-                log.Info("installing " + AppInfo.Version + " from " + Path.GetFileName(Environment.ProcessPath));
+                log.Info("installing " + AppInfo.Version + " from " + Path.GetFileName(Application.ExecutablePath));
                 if (!Installer.InstallAndStart(log))
                 {
                     MessageBox.Show("GalroDex couldn't be installed. Close any open GalroDex window and try again.\n\nDetails are in " + AppInfo.LogDir,
@@ -80,8 +79,8 @@ static class Program
         if (session.Cookie is not null)
             try
             {
-                var http = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(10) };
-                using (http) new MailApi(http, session, AppInfo.UserAgent, log).LogoutAsync().Wait(TimeSpan.FromSeconds(12));
+                var http = new HttpClient(new HttpClientHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(10) };
+                using (http) new MailApi(http, session, AppInfo.UserAgent, log, AppInfo.ApiHost).LogoutAsync().Wait(TimeSpan.FromSeconds(12));
             }
             catch { }
         session.Clear();

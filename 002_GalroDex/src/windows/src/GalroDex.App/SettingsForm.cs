@@ -27,7 +27,7 @@ sealed class SettingsForm : Form
         {
             var l = new Label { Text = t, AutoSize = false,
                 Bounds = new Rectangle(Theme.S(this, 24), y, Theme.S(this, 430), Theme.S(this, 26)),
-                ForeColor = Theme.P.Ink, BackColor = Theme.P.Reader, Font = Theme.Semibold(DeviceDpi, 11) };
+                ForeColor = Theme.P.Ink, BackColor = Theme.P.Reader, Font = Theme.Semibold(Theme.Dpi(this), 11) };
             y += Theme.S(this, 32);
             Controls.Add(l);
             return l;
@@ -41,7 +41,7 @@ sealed class SettingsForm : Form
             if (sub is not null)
             {
                 Controls.Add(new Label { Text = sub, AutoSize = false, Bounds = new Rectangle(Theme.S(this, 44), y - Theme.S(this, 4), Theme.S(this, 410), Theme.S(this, 20)),
-                    ForeColor = Theme.P.Muted, BackColor = Theme.P.Reader, Font = Theme.Font(this.DeviceDpi, 8.5f) });
+                    ForeColor = Theme.P.Muted, BackColor = Theme.P.Reader, Font = Theme.Font(Theme.Dpi(this), 8.5f) });
                 y += Theme.S(this, 20);
             }
             y += Theme.S(this, 4);
@@ -77,7 +77,7 @@ sealed class SettingsForm : Form
         Controls.Add(rule);
         var version = new Label { Text = "GalroDex for Windows " + AppInfo.Version + "  ·  MelvaFen Inc",
             AutoSize = false, Bounds = new Rectangle(Theme.S(this, 24), ClientSize.Height - Theme.S(this, 60), Theme.S(this, 300), Theme.S(this, 20)), ForeColor = Theme.P.Faint, BackColor = Theme.P.Reader,
-            Font = Theme.Font(this.DeviceDpi, 8.5f) };
+            Font = Theme.Font(Theme.Dpi(this), 8.5f) };
         Controls.Add(version);
         var log = new MoButton("Open the log folder", MoButton.Kinds.Link) { TextPoints = 8.5f };
         log.Location = new Point(Theme.S(this, 22), ClientSize.Height - Theme.S(this, 38));

@@ -60,7 +60,7 @@ internal sealed class MoButton : Control
 
     public override Size GetPreferredSize(Size proposed)
     {
-        var dpi = DeviceDpi;
+        var dpi = Theme.Dpi(this);
         var h = Theme.S(this, Kind == Kinds.Link ? 24 : 32);
         if (IconOnly && ShowGlyph) return new Size(h, h);
         var pad = Theme.S(this, Kind == Kinds.Link ? 2 : 12) * 2;
@@ -89,7 +89,7 @@ internal sealed class MoButton : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var p = Theme.P; var g = e.Graphics; var dpi = DeviceDpi;
+        var p = Theme.P; var g = e.Graphics; var dpi = Theme.Dpi(this);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         var r = new RectangleF(0.5f, 0.5f, Width - 1, Height - 1);
         Color fg;
@@ -225,7 +225,7 @@ internal sealed class Banner : Control
         base.OnLayout(levent);
         var pad = Theme.S(this, 12);
         var textW = Width - Theme.S(this, 24) - (_action.Visible ? _action.Width + pad : 0);
-        var sz = TextRenderer.MeasureText(Text, Theme.Font(DeviceDpi), new Size(Math.Max(50, textW), int.MaxValue),
+        var sz = TextRenderer.MeasureText(Text, Theme.Font(Theme.Dpi(this)), new Size(Math.Max(50, textW), int.MaxValue),
                                           TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         Height = Math.Max(Theme.S(this, 36), sz.Height + Theme.S(this, 16));
         if (_action.Visible) _action.Location = new Point(Width - _action.Width - Theme.S(this, 12),
@@ -240,7 +240,7 @@ internal sealed class Banner : Control
         g.Clear(bg);
         using (var line = new Pen(p.Line)) g.DrawLine(line, 0, Height - 1, Width, Height - 1);
         var textW = Width - Theme.S(this, 24) - (_action.Visible ? _action.Width + Theme.S(this, 12) : 0);
-        TextRenderer.DrawText(g, Text, Theme.Font(DeviceDpi), new Rectangle(Theme.S(this, 12), 0, textW, Height),
+        TextRenderer.DrawText(g, Text, Theme.Font(Theme.Dpi(this)), new Rectangle(Theme.S(this, 12), 0, textW, Height),
             ink, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
     }
 }

@@ -1,0 +1,112 @@
+using GalroDex.App;
+using GalroDex.App.Ui;
+using GalroDex.Core.Util;
+
+namespace GalroDex.Tests;
+
+[CollectionDefinition("windows", DisableParallelization = true)]
+public class WindowsCollection;
+
+/// <summary>The one WinForms thread the window tests share, with its message loop running.</summary>
+static class Ui
+{
+    static readonly Control Host;
+
+    static Ui()
+    {
+        using var ready = new ManualResetEventSlim();
+        Control? host = null;
+        var thread = new Thread(() =>
+        {
+            host = new Control();
+            _ = host.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        Host = host!;
+    }
+
+    public static Task<T> Run<T>(Func<Task<T>> f)
+    {
+        var done = new TaskCompletionSource<T>();
+        Host.BeginInvoke(new Action(async () =>
+        {
+            try { done.SetResult(await f()); }
+            catch (Exception e) { done.SetException(e); }
+        }));
+        return done.Task;
+    }
+
+    public static Task Run(Func<Task> f) => Run(async () => { await f(); return 0; });
+    public static Task Run(Action a) => Run(() => { a(); return Task.CompletedTask; });
+
+    /// <summary>Waits, checking on the UI thread, until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 15)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await Run(() => Task.FromResult(condition())))
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("the window never got there");
+            await Task.Delay(50);
+        }
+    }
+}
+
+/// <summary>The program as Program starts it (TrayApp), on an empty data folder, against a fresh stand-in server.</summary>
+sealed class Desk : IDisposable
+{
+    public StandIn Stand { get; } = new();
+    public string Data { get; } = Path.Combine(Path.GetTempPath(), "gdx-" + Guid.NewGuid().ToString("N"));
+    public TrayApp? App { get; private set; }
+
+    public Desk()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        Environment.SetEnvironmentVariable("GALRODEX_HOST", Stand.Server.Url);
+    }
+
+    public Task StartAsync(bool autostart = false) =>
+        Ui.Run(() => App = new TrayApp(new FileLog(AppInfo.LogDir), autostart, installed: false));
+
+    public static T Open<T>() where T : Form => Application.OpenForms.OfType<T>().Single();
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(All<T>(c)));
+
+    public static T Find<T>(Control root) where T : Control => All<T>(root).First();
+
+    public static InputBox Box(Control root, string name) => All<InputBox>(root).First(b => b.Box.AccessibleName == name);
+
+    /// <summary>Signs in through the sign-in window and waits for the Inbox to be listed.</summary>
+    public async Task<MainForm> SignInAsync()
+    {
+        await Ui.Run(async () =>
+        {
+            var form = Open<SignInForm>();
+            Box(form, "Email").Text = StandIn.Owner;
+            Box(form, "Password").Text = StandIn.Password;
+            await form.GoAsync();
+        });
+        await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any(m => Find<MessageList>(m).Items.Count > 0));
+        return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
+    }
+
+    public void Dispose()
+    {
+        Ui.Run(() =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (f is MainForm m) m.Quitting = true;
+                f.Close();
+                f.Dispose();
+            }
+            App?.Dispose();
+        }).Wait();
+        Stand.Dispose();
+        try { Directory.Delete(Data, true); } catch { }
+    }
+}
