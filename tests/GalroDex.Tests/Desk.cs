@@ -1,5 +1,8 @@
+using System.Collections;
+using System.Reflection;
 using GalroDex.App;
 using GalroDex.App.Ui;
+using GalroDex.Core.Api;
 using GalroDex.Core.Util;
 
 namespace GalroDex.Tests;
@@ -80,6 +83,30 @@ sealed class Desk : IDisposable
 
     public static InputBox Box(Control root, string name) => All<InputBox>(root).First(b => b.Box.AccessibleName == name);
 
+    public static MessageList List(MainForm main) => Find<MessageList>(main);
+    public static MoButton Button(Control root, string text) => All<MoButton>(root).First(b => b.Text == text);
+    public static Banner? Shown(Control root, string start) => All<Banner>(root).FirstOrDefault(b => b.Visible && b.Text.StartsWith(start));
+
+    /// <summary>Calls a method of the program's own, public or not: what a click, a key or a menu line reaches.</summary>
+    public static object? Call(object target, string method, params object?[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(target, args);
+
+    public static Task CallAsync(object target, string method, params object?[] args) => (Task)Call(target, method, args)!;
+
+    public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
+    public static void Key(Control c, Keys key) => Call(c, "OnKeyDown", new KeyEventArgs(key));
+
+    /// <summary>A click on the first sidebar row whose text and scope match.</summary>
+    public static void ClickRow(MainForm main, string text, Func<MailScope?, bool>? scope = null)
+    {
+        var side = Find<Sidebar>(main);
+        var rows = ((IList)typeof(Sidebar).GetField("_rows", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(side)!).Cast<object>().ToList();
+        string Text(object r) => (string)r.GetType().GetProperty("Text")!.GetValue(r)!;
+        MailScope? Scope(object r) => (MailScope?)r.GetType().GetProperty("Scope")!.GetValue(r);
+        var i = rows.FindIndex(r => Text(r) == text && (scope is null || scope(Scope(r))));
+        Call(side, "RowMouseUp", i, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+    }
+
     /// <summary>Signs in through the sign-in window and waits for the Inbox to be listed.</summary>
     public async Task<MainForm> SignInAsync()
     {
@@ -94,19 +121,50 @@ sealed class Desk : IDisposable
         return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
     }
 
+    /// <summary>Quits the program and starts it again on the same data folder.</summary>
+    public async Task<MainForm> RestartAsync()
+    {
+        await StopAsync();
+        await StartAsync();
+        await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any());
+        return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
+    }
+
+    Task StopAsync() => Ui.Run(() =>
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+        {
+            if (f is MainForm m) m.Quitting = true;
+            f.Close();
+            f.Dispose();
+        }
+        App?.Dispose();
+    });
+
     public void Dispose()
     {
-        Ui.Run(() =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (f is MainForm m) m.Quitting = true;
-                f.Close();
-                f.Dispose();
-            }
-            App?.Dispose();
-        }).Wait();
+        StopAsync().Wait();
         Stand.Dispose();
         try { Directory.Delete(Data, true); } catch { }
+    }
+}
+
+/// <summary>Answers the next message box the program shows, the way a person would.</summary>
+static class Dialogs
+{
+    public static string LastText { get; private set; } = "";
+
+    public static void Answer(DialogResult answer)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+            if (box is null) return;
+            timer.Dispose();
+            LastText = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
+            box.DialogResult = answer;
+        };
+        timer.Start();
     }
 }

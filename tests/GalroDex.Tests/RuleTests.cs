@@ -102,4 +102,53 @@ public class RuleTests
         Assert.False(new ApiException(400, "dlp_warn").IsDlp);
         Assert.Equal("Your admin wants a word.", Friendly.Message(new ApiException(403, "device_pending", new JsonObject { ["message"] = "Your admin wants a word." })));
     }
+
+    [Fact]
+    public void OnlyTheWebmailsOwnPathsAreFetched()
+    {
+        var api = new MailApi(new HttpClient(), new MemorySession(), "t", host: "https://mail.test");
+        Assert.Equal("/attachment/INBOX/1/2", api.ToApiPath("https://mail.test/app/api/attachment/INBOX/1/2"));
+        Assert.Equal("/x", api.ToApiPath("/app/api/x"));
+        Assert.Null(api.ToApiPath("https://evil.test/app/api/x"));
+        Assert.Null(api.ToApiPath("//evil.test/x"));
+        Assert.Null(api.ToApiPath("/app/api/../../etc"));
+        Assert.Equal("Ünïcode plan.pdf", MailApi.DispositionName("attachment; filename=\"plan.pdf\"; filename*=UTF-8''%C3%9Cn%C3%AFcode%20plan.pdf"));
+        Assert.Equal("a b.txt", MailApi.DispositionName("attachment; filename=\"a b.txt\""));
+        Assert.Null(MailApi.DispositionName("inline"));
+    }
+
+    [Fact]
+    public void FoldersSkipHiddenOnesAndCountOnlyWhereUnreadMatters()
+    {
+        var folders = MailApi.ParseFolders(JsonNode.Parse("""
+            [{"path":"Work/2026","unseen":2},{"path":"INBOX","specialUse":"\\Inbox","subscribed":false,"unseen":4},
+             {"path":"Old","subscribed":false},{"path":"Snoozed"},{"path":"Trash","specialUse":"\\Trash","unseen":9}]
+            """) as JsonArray);
+        Assert.Equal(["INBOX", "Trash", "Work/2026"], folders.Select(f => f.Path));
+        Assert.Equal([true, false, true], folders.Select(f => f.ShowsUnread));
+        Assert.Equal(1, folders[2].Depth);
+    }
+
+    [Fact]
+    public void TheCacheKeepsReadStateEverywhereAndNoRemoteBodies()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "gdx-cache-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var cache = new MailCache(dir, new PlainProtector());
+            var m = new MailItem { Key = "u1", Uid = 1, Mailbox = "a@x.test", Folder = "INBOX" };
+            cache.SaveList("inbox|", [m, new MailItem { Key = "u2" }]);
+            cache.SaveList("all|", [m.Copy()]);
+            cache.UpdateEverywhere(m, x => { x.Seen = true; return x; });
+            Assert.True(new MailCache(dir, new PlainProtector()).List("all|")!.Single().Seen);
+            cache.UpdateEverywhere(m, _ => null);
+            Assert.Equal(["u2"], cache.List("inbox|")!.Select(x => x.Key));
+
+            cache.SaveBody(new FullMail { Mail = m, RemoteLoaded = true });
+            Assert.Null(new MailCache(dir, new PlainProtector()).Body(m));
+            cache.SaveBody(new FullMail { Mail = m, Text = "kept" });
+            Assert.Equal("kept", new MailCache(dir, new PlainProtector()).Body(m)!.Text);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }

@@ -877,7 +877,7 @@ internal sealed class MainForm : Form
         try
         {
             await Task.Delay(saved is null ? 1 : 0, cts.Token);
-            FullMail full = await _api.MessageAsync(m, true, true, cts.Token);
+            FullMail full = await _api.MessageAsync(m, false, true, cts.Token);
             if (cts.IsCancellationRequested || _list.Current?.Key != m.Key)
             {
                 return;

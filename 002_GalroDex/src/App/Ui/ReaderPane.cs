@@ -201,7 +201,7 @@ internal sealed class ReaderPane : Surface
         var page = GalroDex.Core.Mail.ReaderHtml.Page(f.TooLarge
                 ? MailText.ToHtml(string.IsNullOrEmpty(f.Text) ? "This email is too large to show here." : f.Text)
                 : string.IsNullOrWhiteSpace(f.Html) ? MailText.ToHtml(f.Text) : f.Html,
-            "https://reader.example", false, Theme.Dark,
+            "https://reader.example", f.RemoteLoaded, Theme.Dark,
             "'" + Theme.TextFamily + "','Segoe UI',sans-serif");
         var text = string.IsNullOrWhiteSpace(f.Text) ? MailText.HtmlToText(f.Html) : f.Text;
         await _body.ShowAsync(page, false, text);

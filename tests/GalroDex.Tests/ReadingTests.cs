@@ -1,0 +1,157 @@
+using GalroDex.App;
+using GalroDex.App.Ui;
+using GalroDex.Core.Api;
+
+namespace GalroDex.Tests;
+
+[Collection("windows")]
+public class ReadingTests
+{
+    static Task<T> On<T>(Func<T> f) => Ui.Run(() => Task.FromResult(f()));
+
+    static Task Choose(MainForm main, string subject) => Ui.Run(() =>
+    {
+        var list = Desk.List(main);
+        list.Select(list.Items.First(m => m.Subject == subject).Key);
+    });
+
+    [Fact]
+    public async Task AFolderIsListedAndChosenAgainAtTheNextStart()
+    {
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s.Title == "2026"));
+        await Ui.Run(() => Desk.ClickRow(main, "2026"));
+        await Ui.Until(() => Desk.List(main).Items.Select(m => m.Subject).SequenceEqual(["Kickoff"]));
+        Assert.Equal("2026 - GalroDex", await On(() => main.Text));
+        Assert.True(await On(() => Desk.All<Label>(main).Any(l => l.Text == "1 unread  ·  ana@galrodex.test")));
+
+        main = await desk.RestartAsync();
+        await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Kickoff");
+        Assert.Equal("box|ana@galrodex.test|Projects/2026", await On(() => Desk.Find<Sidebar>(main).SelectedKey));
+    }
+
+    [Fact]
+    public async Task AllInboxesListsEveryMailboxAndHelpedOnesAreReadOnly()
+    {
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
+        await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
+        await Ui.Until(() => Desk.List(main).Items.Select(m => m.MailboxName).Distinct().Count() == 3);
+        Assert.True(await On(() => Desk.List(main).ShowMailbox));
+
+        await Ui.Run(() => Desk.ClickRow(main, "Sales"));
+        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
+        await Ui.Run(() => Desk.ClickRow(main, "Archive", s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
+        await Ui.Until(() => Desk.List(main).Items.Select(m => m.Subject).SequenceEqual(["Order 900"]));
+
+        await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
+        await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == "Board meeting"));
+        await Choose(main, "Board meeting");
+        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Board meeting");
+        await Ui.Run(() =>
+        {
+            var reader = Desk.Find<ReaderPane>(main);
+            Assert.All(new[] { "Reply", "Archive", "Delete", "Move", "Flag" }, t => Assert.False(Desk.Button(reader, t).Visible));
+            Assert.True(Desk.Button(reader, "Mark unread").Visible);
+        });
+    }
+
+    [Fact]
+    public async Task TheListPagesSearchesAndShowsWhatWasSavedWhenOffline()
+    {
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        await Ui.Run(() => Desk.List(main).ScrollTo(int.MaxValue));
+        await Ui.Until(() => Desk.List(main).Items.Count == 58 && Desk.List(main).Items.All(m => m.Preview.Length > 0));
+
+        await Ui.Run(() =>
+        {
+            var search = Desk.Box(main, "Search mail");
+            search.Text = "warehouse";
+            Desk.Key(search.Box, Keys.Enter);
+        });
+        await Ui.Until(() => Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Subject.StartsWith("Weekly")));
+        Assert.Equal("Search - GalroDex", await On(() => main.Text));
+        await Ui.Run(() => Desk.Key(Desk.Box(main, "Search mail").Box, Keys.Escape));
+        await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan");
+
+        desk.Stand.Server.Dispose();
+        main = await desk.RestartAsync();
+        await Ui.Until(() => Desk.Shown(main, "You're offline") is not null);
+        Assert.Equal("Quarterly plan", await On(() => Desk.List(main).Items[0].Subject));
+    }
+
+    [Fact]
+    public async Task ReadingShowsTheMailMarksItReadAndKeepsItForOffline()
+    {
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        var reader = await On(() => Desk.Find<ReaderPane>(main));
+        await Ui.Until(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
+
+        await Choose(main, "Spring offers");
+        await Ui.Until(() => Desk.Shown(reader, "Pictures from the internet") is not null);
+        Assert.True(await On(() => Desk.List(main).Items.Single(m => m.Subject == "Spring offers").Seen));
+        Assert.True(await On(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread"))));
+        await Ui.Run(() => Desk.Click(Desk.All<MoButton>(reader).First(b => b.Text == "Show images")));
+        await Ui.Until(() => reader.Shown?.RemoteLoaded == true && Desk.Shown(reader, "Pictures") is null);
+
+        await Choose(main, "Verify your account");
+        await Ui.Until(() => Desk.Shown(reader, "This email says it's from your bank") is not null);
+        Assert.Contains("Sign in at the link", await On(() => Desk.Find<HtmlView>(reader).Controls[0].Text));
+
+        await Ui.Run(() => Desk.List(main).SelectAll());
+        await Ui.Until(() => reader.Many.Count == 58 || reader.Many.Count == 50);
+
+        await Ui.Run(() => Desk.ClickRow(main, "Drafts"));
+        await Ui.Until(() => Desk.List(main).Items.Count == 1);
+        await Ui.Run(() => { Desk.List(main).Select(Desk.List(main).Items[0].Key); Desk.Key(Desk.List(main), Keys.Enter); });
+        await Ui.Until(() => Desk.Shown(main, "Drafts are shown here") is not null);
+
+        desk.Stand.Server.Dispose();
+        main = await desk.RestartAsync();
+        await Ui.Run(() => Desk.ClickRow(main, "Inbox"));
+        await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == "Verify your account"));
+        await Choose(main, "Verify your account");
+        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Verify your account");
+    }
+
+    [Fact]
+    public async Task AttachmentsOpenFromATempFolderAndRiskyOnesAskFirst()
+    {
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        await Choose(main, "Quarterly plan");
+        var shown = await Task.Run(async () =>
+        {
+            await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Attachments.Count == 2);
+            return await On(() => Desk.Find<ReaderPane>(main).Shown!);
+        });
+        var temp = Path.Combine(Path.GetTempPath(), "GalroDex");
+        var before = Directory.Exists(temp) ? Directory.GetFiles(temp, "*", SearchOption.AllDirectories) : [];
+
+        await Ui.Run(() => Desk.CallAsync(main, "SaveAttachmentAsync", shown, shown.Attachments[0], true));
+        var opened = Directory.GetFiles(temp, "plan.txt", SearchOption.AllDirectories).Except(before).Single();
+        Assert.Equal("Q3 plan: ship the reader, then the tray.", File.ReadAllText(opened));
+
+        // The risky type asks first; saying no leaves nothing behind.
+        await Ui.Run(async () =>
+        {
+            Dialogs.Answer(DialogResult.Cancel);
+            await Desk.CallAsync(main, "SaveAttachmentAsync", shown, shown.Attachments[1], true);
+        });
+        Assert.Empty(Directory.GetFiles(temp, "setup.exe", SearchOption.AllDirectories).Except(before));
+        Assert.Contains("is a program or script", Dialogs.LastText);
+
+        desk.Stand.Server.Dispose();
+        await Ui.Run(() => Desk.CallAsync(main, "SaveAttachmentAsync", shown, shown.Attachments[0], true));
+        Assert.NotNull(await On(() => Desk.Shown(main, "No connection to GalroDex")));
+    }
+}
