@@ -95,6 +95,21 @@ sealed class Desk : IDisposable
 
     public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
     public static void Key(Control c, Keys key) => Call(c, "OnKeyDown", new KeyEventArgs(key));
+    /// <summary>A key as the window's own shortcuts see it.</summary>
+    public static void Press(Form f, Keys keys) => Call(f, "ProcessCmdKey", new Message(), keys);
+
+    /// <summary>The menu the program has open (Mono's ToolStripManager knows every ToolStrip).</summary>
+    public static ContextMenuStrip Menu() =>
+        ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!)
+        .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+
+    public static void Pick(string start)
+    {
+        var menu = Menu();
+        var item = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.Trim().StartsWith(start));
+        menu.Close();
+        item.PerformClick();
+    }
 
     /// <summary>A click on the first sidebar row whose text and scope match.</summary>
     public static void ClickRow(MainForm main, string text, Func<MailScope?, bool>? scope = null)
@@ -149,21 +164,27 @@ sealed class Desk : IDisposable
     }
 }
 
-/// <summary>Answers the next message box the program shows, the way a person would.</summary>
+/// <summary>Answers the dialogs the program shows, the way a person would.</summary>
 static class Dialogs
 {
     public static string LastText { get; private set; } = "";
 
-    public static void Answer(DialogResult answer)
+    public static void Answer(DialogResult answer) => When(f => f.GetType().Name == "MessageBoxForm", box =>
+    {
+        LastText = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
+        box.DialogResult = answer;
+    });
+
+    /// <summary>Acts on the next window that matches, once it is up.</summary>
+    public static void When(Func<Form, bool> match, Action<Form> act)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-            if (box is null) return;
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+            if (form is null) return;
             timer.Dispose();
-            LastText = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
-            box.DialogResult = answer;
+            act(form);
         };
         timer.Start();
     }

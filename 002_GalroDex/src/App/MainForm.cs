@@ -1047,7 +1047,7 @@ internal sealed class MainForm : Form
         }
         if (flips && _reader.Shown is { } open)
         {
-            _reader.UpdateFlags(open.Mail);
+            _reader.UpdateFlags(items.FirstOrDefault(x => x.Key == open.Mail.Key) ?? open.Mail);
         }
 
         try
