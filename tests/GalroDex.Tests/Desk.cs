@@ -149,8 +149,11 @@ sealed class Desk : IDisposable
     {
         foreach (var f in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (f is MainForm m) m.Quitting = true;
-            f.Close();
+            if (f is MainForm m)
+            {
+                m.Quitting = true;
+                m.Close();
+            }
             f.Dispose();
         }
         App?.Dispose();
