@@ -93,6 +93,9 @@ sealed class Desk : IDisposable
 
     public static Task CallAsync(object target, string method, params object?[] args) => (Task)Call(target, method, args)!;
 
+    public static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
     public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
     public static void Key(Control c, Keys key) => Call(c, "OnKeyDown", new KeyEventArgs(key));
     /// <summary>A key as the window's own shortcuts see it.</summary>
@@ -137,10 +140,10 @@ sealed class Desk : IDisposable
     }
 
     /// <summary>Quits the program and starts it again on the same data folder.</summary>
-    public async Task<MainForm> RestartAsync()
+    public async Task<MainForm> RestartAsync(bool autostart = false)
     {
         await StopAsync();
-        await StartAsync();
+        await StartAsync(autostart);
         await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any());
         return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
     }
@@ -172,10 +175,15 @@ static class Dialogs
 {
     public static string LastText { get; private set; } = "";
 
-    public static void Answer(DialogResult answer) => When(f => f.GetType().Name == "MessageBoxForm", box =>
+    static Form? _answered;
+
+    /// <summary>Answers the next message boxes, one answer each, in order.</summary>
+    public static void Answer(params DialogResult[] answers) => When(f => f.GetType().Name == "MessageBoxForm" && f != _answered, box =>
     {
+        _answered = box;
         LastText = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
-        box.DialogResult = answer;
+        if (answers.Length > 1) Answer(answers.Skip(1).ToArray());
+        box.DialogResult = answers[0];
     });
 
     /// <summary>Acts on the next window that matches, once it is up.</summary>

@@ -94,11 +94,12 @@ public class ReadingTests
         var main = await desk.SignInAsync();
         var reader = await On(() => Desk.Find<ReaderPane>(main));
         await Ui.Until(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
+        await Task.Delay(1000);                                   // after the watcher's first look
 
         await Choose(main, "Spring offers");
         await Ui.Until(() => Desk.Shown(reader, "Pictures from the internet") is not null);
-        Assert.True(await On(() => Desk.List(main).Items.Single(m => m.Subject == "Spring offers").Seen));
-        Assert.True(await On(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread"))));
+        await Ui.Until(() => Desk.List(main).Items.Single(m => m.Subject == "Spring offers").Seen
+                             && Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread")));
         await Ui.Run(() => Desk.Click(Desk.All<MoButton>(reader).First(b => b.Text == "Show images")));
         await Ui.Until(() => reader.Shown?.RemoteLoaded == true && Desk.Shown(reader, "Pictures") is null);
 

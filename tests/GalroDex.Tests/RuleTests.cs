@@ -67,10 +67,27 @@ public class RuleTests
     }
 
     [Fact]
-    public void TheLogScrubsQueriesCookiesAndAddresses()
+    public void TheLogIsScrubbedPrunedAndRolled()
     {
         Assert.Equal("GET /messages?... officially_session=***; ***@galrodex.test",
             FileLog.Scrub("GET /messages?mailbox=INBOX&q=lena officially_session=abc123; ana.ruiz@galrodex.test"));
+        var dir = Path.Combine(Path.GetTempPath(), "gdx-log-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Directory.CreateDirectory(dir);
+            string Day(int ago) => Path.Combine(dir, DateTime.Now.AddDays(-ago).ToString("yyyy-MM-dd") + ".log");
+            foreach (var ago in new[] { 15, 13 })
+            {
+                File.WriteAllText(Day(ago), "old");
+                File.SetLastWriteTimeUtc(Day(ago), DateTime.UtcNow.AddDays(-ago));
+            }
+            using (var full = File.Create(Day(0))) full.SetLength(FileLog.MaxBytes);
+            new FileLog(dir).Warn("signed in as ana@galrodex.test");
+            Assert.False(File.Exists(Day(15)));
+            Assert.True(File.Exists(Day(13)));
+            Assert.EndsWith("WARN  signed in as ***@galrodex.test", File.ReadAllText(Day(0).Replace(".log", ".2.log")).TrimEnd());
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Fact]
