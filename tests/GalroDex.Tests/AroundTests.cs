@@ -12,17 +12,6 @@ namespace GalroDex.Tests;
 [Collection("windows")]
 public class AroundTests
 {
-    static Task<T> On<T>(Func<T> f) => Ui.Run(() => Task.FromResult(f()));
-
-    static async Task<(Desk, MainForm)> StartAsync()
-    {
-        var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
-        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
-        return (desk, main);
-    }
-
     static NotifyIcon Tray(Desk desk) => Desk.Field<NotifyIcon>(desk.App!, "_tray");
 
     static void Deliver(Desk desk, string mailbox, string subject)
@@ -35,7 +24,7 @@ public class AroundTests
     [Fact]
     public async Task NewMailIsMergedAnnouncedOnceAndOpensFromTheNotification()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         var told = new List<MailItem>();
         await Ui.Run(() => main.NewMail += told.AddRange);
@@ -45,7 +34,7 @@ public class AroundTests
         Deliver(desk, StandIn.Owner, "Fresh news");
         await Ui.Run(() => Desk.Press(main, Keys.F5));
         await Ui.Until(() => told.Count == 1 && Desk.List(main).Items[0].Subject == "Fresh news" && Tray(desk).Text == "GalroDex - 6 unread");
-        Assert.Equal("Fresh news", (await On(() => Desk.Field<MailItem?>(desk.App!, "_notified")))?.Subject);
+        Assert.Equal("Fresh news", (await Ui.Get(() => Desk.Field<MailItem?>(desk.App!, "_notified")))?.Subject);
         await Ui.Run(() => Desk.Call(Tray(desk), "OnBalloonTipClicked", EventArgs.Empty));
         await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Fresh news");
 
@@ -62,13 +51,13 @@ public class AroundTests
         Deliver(desk, StandIn.Owner, "Quiet news");
         await Ui.Run(() => Desk.Press(main, Keys.F5));
         await Ui.Until(() => told.Count == 2 && Desk.List(main).Items[0].Subject == "Quiet news");
-        Assert.Equal("Fresh news", (await On(() => Desk.Field<MailItem?>(desk.App!, "_notified")))?.Subject);
+        Assert.Equal("Fresh news", (await Ui.Get(() => Desk.Field<MailItem?>(desk.App!, "_notified")))?.Subject);
     }
 
     [Fact]
     public async Task TheWindowGoesToTheTrayAndComesBackWhereItWas()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         await Ui.Run(() =>
         {
@@ -76,21 +65,21 @@ public class AroundTests
             Desk.Find<SplitContainer>(main).SplitterDistance = 230;
             main.Close();
         });
-        Assert.False(await On(() => main.Visible || main.IsDisposed));
+        Assert.False(await Ui.Get(() => main.Visible || main.IsDisposed));
         Assert.True(Settings.Load().ToldAboutTray);
 
-        var lines = await On(() => Tray(desk).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList());
+        var lines = await Ui.Get(() => Tray(desk).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList());
         Assert.Equal(["Open GalroDex", "Check for new mail", "Settings", "Quit"], lines);
         await Ui.Run(() => Tray(desk).ContextMenuStrip.Items[0].PerformClick());
-        Assert.True(await On(() => main.Visible));
+        Assert.True(await Ui.Get(() => main.Visible));
 
         await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.N));
-        var compose = await On(Desk.Open<ComposeForm>);
+        var compose = await Ui.Get(Desk.Open<ComposeForm>);
         await Ui.Run(() => Desk.Press(compose, Keys.Escape));
         await Ui.Until(() => compose.IsDisposed);
 
         await Ui.Run(() => Tray(desk).ContextMenuStrip.Items[4].PerformClick());
-        Assert.True(await On(() => main.IsDisposed && !Tray(desk).Visible));
+        Assert.True(await Ui.Get(() => main.IsDisposed && !Tray(desk).Visible));
 
         main = await desk.RestartAsync();
         await Ui.Run(() =>
@@ -103,7 +92,7 @@ public class AroundTests
     [Fact]
     public async Task SettingsAreSavedTheRunEntryFollowsAndSignOutLeavesNothing()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         using (var k = Registry.CurrentUser.CreateSubKey(run)) k.SetValue("GalroDex", "\"GalroDex.exe\" --autostart");
@@ -138,7 +127,7 @@ public class AroundTests
     [Fact]
     public async Task AnEndedSessionSignsOutAndHeldAccessShowsWhy()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         lock (desk.Stand.Store.Lock) desk.Stand.Store.Sessions.Clear();
         await Ui.Run(() => Desk.Press(main, Keys.F5));
@@ -159,7 +148,7 @@ public class AroundTests
     [Fact]
     public async Task ASecondStartWakesTheRunningOneAndTheQuitEventEndsIt()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         await Ui.Run(main.Close);
         var started = typeof(TrayApp).Assembly.GetType("GalroDex.App.Program")!.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
@@ -174,11 +163,11 @@ public class AroundTests
     [Fact]
     public async Task StartedByWindowsItStaysInTheTrayButLoads()
     {
-        var (desk, _) = await StartAsync();
+        var (desk, _) = await Desk.SignedInAsync();
         using var __ = desk;
         var main = await desk.RestartAsync(autostart: true);
         await Ui.Until(() => Desk.List(main).Items.Count > 0);
-        Assert.False(await On(() => main.Visible));
+        Assert.False(await Ui.Get(() => main.Visible));
     }
 
     static int Run(string exe, string home, string server, params string[] args)
@@ -224,7 +213,7 @@ public class AroundTests
     [Fact]
     public async Task UninstallAsksThenSignsOutAndRemovesTheData()
     {
-        var (desk, _) = await StartAsync();
+        var (desk, _) = await Desk.SignedInAsync();
         using var __ = desk;
         var uninstall = typeof(TrayApp).Assembly.GetType("GalroDex.App.Program")!.GetMethod("Uninstall", BindingFlags.Static | BindingFlags.NonPublic)!;
         var log = new FileLog(AppInfo.LogDir);

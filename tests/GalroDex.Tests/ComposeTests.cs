@@ -7,8 +7,6 @@ namespace GalroDex.Tests;
 [Collection("windows")]
 public class ComposeTests
 {
-    static Task<T> On<T>(Func<T> f) => Ui.Run(() => Task.FromResult(f()));
-
     static List<Msg> Sent(Desk desk, string mailbox)
     {
         lock (desk.Stand.Store.Lock) return desk.Stand.Store.Messages.Where(m => m.Mailbox == mailbox && m.Folder == "Sent").ToList();
@@ -22,35 +20,19 @@ public class ComposeTests
     {
         await Ui.Run(open);
         await Ui.Until(() => Application.OpenForms.OfType<ComposeForm>().Any(f => Editor(f).Text.Length > 0));
-        return await On(Desk.Open<ComposeForm>);
+        return await Ui.Get(Desk.Open<ComposeForm>);
     }
 
     static Task SendAsync(ComposeForm f) => Ui.Run(() => Desk.Press(f, Keys.Control | Keys.Enter));
 
-    static async Task<(Desk, MainForm)> StartAsync()
-    {
-        var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
-        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is GalroDex.Core.Api.AllInboxesScope));
-        return (desk, main);
-    }
-
-    static async Task Choose(MainForm main, string subject)
-    {
-        await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == subject));
-        await Ui.Run(() => Desk.List(main).Select(Desk.List(main).Items.First(m => m.Subject == subject).Key));
-        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == subject);
-    }
-
     [Fact]
     public async Task ANewEmailGoesOutWithItsSignatureAndAttachment()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         var f = await OpenAsync(() => main.Compose(ComposeKind.New));
         Assert.Equal(["Ana Ruiz <ana@galrodex.test>", "Sales <sales@galrodex.test>"],
-            await On(() => Desk.Find<ComboBox>(f).Items.Cast<string>().ToList()));
+            await Ui.Get(() => Desk.Find<ComboBox>(f).Items.Cast<string>().ToList()));
         var file = Path.Combine(desk.Data, "notes.txt");
         Directory.CreateDirectory(desk.Data);
         File.WriteAllText(file, "notes");
@@ -61,9 +43,9 @@ public class ComposeTests
             Desk.Box(f, "To").Text = "le";
         });
         await Ui.Until(() => Desk.Find<ListBox>(f) is { Visible: true } l && l.Items.Contains("Sales <sales@galrodex.test>"));
-        Assert.Equal("Lena Park <lena@northwind.test>", await On(() => Desk.Find<ListBox>(f).Items[0]));
+        Assert.Equal("Lena Park <lena@northwind.test>", await Ui.Get(() => Desk.Find<ListBox>(f).Items[0]));
         await Ui.Run(() => Desk.Key(Desk.Box(f, "To").Box, Keys.Enter));
-        Assert.Equal("Lena Park <lena@northwind.test>, ", await On(() => Desk.Box(f, "To").Text));
+        Assert.Equal("Lena Park <lena@northwind.test>, ", await Ui.Get(() => Desk.Box(f, "To").Text));
         await Ui.Run(() =>
         {
             Desk.Box(f, "Subject").Text = "Lunch";
@@ -81,18 +63,18 @@ public class ComposeTests
     [Fact]
     public async Task RecipientsAreCheckedSensitiveMailAsksAndWrittenMailIsNotDroppedQuietly()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         var f = await OpenAsync(() => main.Compose(ComposeKind.New));
         await SendAsync(f);
-        Assert.Equal("Add someone to send this to.", await On(() => Status(f)));
+        Assert.Equal("Add someone to send this to.", await Ui.Get(() => Status(f)));
         await Ui.Run(() => Desk.Box(f, "To").Text = "lena at northwind");
         await SendAsync(f);
-        Assert.Equal("\"lena at northwind\" isn't an email address.", await On(() => Status(f)));
+        Assert.Equal("\"lena at northwind\" isn't an email address.", await Ui.Get(() => Status(f)));
 
         await Ui.Run(() => { Dialogs.Answer(DialogResult.Cancel); f.Close(); });
         await Ui.Until(() => Dialogs.LastText == "Discard this email?");
-        Assert.False(await On(() => f.IsDisposed));
+        Assert.False(await Ui.Get(() => f.IsDisposed));
 
         await Ui.Run(() =>
         {
@@ -114,7 +96,7 @@ public class ComposeTests
     [Fact]
     public async Task AttachmentsArePickedOrDroppedRemovedAndKeptUnder25MB()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         var f = await OpenAsync(() => main.Compose(ComposeKind.New));
         Directory.CreateDirectory(desk.Data);
@@ -123,49 +105,49 @@ public class ComposeTests
         var big = Path.Combine(desk.Data, "big.zip");
         using (var s = File.Create(big)) s.SetLength(26L * 1024 * 1024);
         await Ui.Run(() => Desk.Call(f, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { small }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)));
-        Assert.Equal(["a.pdf  (3 B)"], await On(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).Select(b => b.Text).ToList()));
+        Assert.Equal(["a.pdf  (3 B)"], await Ui.Get(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).Select(b => b.Text).ToList()));
         await Ui.Run(() => Desk.Call(f, "AddFiles", (object)new[] { big }));
-        Assert.Equal("That's too big. Keep attachments under 25 MB in total.", await On(() => Status(f)));
+        Assert.Equal("That's too big. Keep attachments under 25 MB in total.", await Ui.Get(() => Status(f)));
         await Ui.Run(() => Desk.Click(Desk.Button(f, "a.pdf  (3 B)")));
-        Assert.Empty(await On(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).ToList()));
+        Assert.Empty(await Ui.Get(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).ToList()));
     }
 
     [Fact]
     public async Task RepliesGoToTheRightPeopleAndThroughTheRightMailbox()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         var f = await OpenAsync(() => Desk.Click(Desk.Button(Desk.Find<ReaderPane>(main), "Reply all")));
         Assert.Equal(("lena@northwind.test", "omar@northwind.test", "Re: Quarterly plan"),
-            await On(() => (Desk.Box(f, "To").Text, Desk.Box(f, "Cc").Text, Desk.Box(f, "Subject").Text)));
+            await Ui.Get(() => (Desk.Box(f, "To").Text, Desk.Box(f, "Cc").Text, Desk.Box(f, "Subject").Text)));
         await SendAsync(f);
         await Ui.Until(() => f.IsDisposed && Desk.List(main).Items.Single(m => m.Subject == "Quarterly plan").Answered);
         lock (desk.Stand.Store.Lock) Assert.True(desk.Stand.Store.Messages.Single(m => m.Subject == "Quarterly plan").Answered);
         Assert.Contains("gmail_quote", Sent(desk, "ana@galrodex.test").Single(m => m.Subject == "Re: Quarterly plan").Html);
 
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
-        await Choose(main, "Order 1042");
+        await Desk.Choose(main, "Order 1042");
         f = await OpenAsync(() => Desk.Press(main, Keys.Control | Keys.R));
-        Assert.Equal("From: sales@galrodex.test", await On(() => Desk.All<Label>(f).First(l => l.Text.StartsWith("From:")).Text));
+        Assert.Equal("From: sales@galrodex.test", await Ui.Get(() => Desk.All<Label>(f).First(l => l.Text.StartsWith("From:")).Text));
         await SendAsync(f);
         await Ui.Until(() => f.IsDisposed);
         Assert.Contains("Please send the invoice", Sent(desk, "sales@galrodex.test").Single().Html);
 
-        await Choose(main, "Board meeting");
+        await Desk.Choose(main, "Board meeting");
         await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.R));
         await Ui.Until(() => Desk.Shown(main, "You can only read this mailbox.") is not null);
-        Assert.Empty(await On(() => Application.OpenForms.OfType<ComposeForm>().ToList()));
+        Assert.Empty(await Ui.Get(() => Application.OpenForms.OfType<ComposeForm>().ToList()));
     }
 
     [Fact]
     public async Task AForwardCarriesTheOriginalAndItsAttachments()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         var f = await OpenAsync(() => Desk.Press(main, Keys.Control | Keys.Shift | Keys.F));
-        Assert.Equal("Fwd: Quarterly plan", await On(() => Desk.Box(f, "Subject").Text));
+        Assert.Equal("Fwd: Quarterly plan", await Ui.Get(() => Desk.Box(f, "Subject").Text));
         await Ui.Run(() => Desk.Box(f, "To").Text = "raj@fabrikam.test");
         await SendAsync(f);
         await Ui.Until(() => f.IsDisposed);
@@ -177,7 +159,7 @@ public class ComposeTests
     [Fact]
     public async Task AMailtoFillsTheNewEmail()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
         var f = await OpenAsync(() => main.Compose(ComposeKind.New, mailto: "mailto:kim@contoso.test?subject=Order%201042&cc=raj@fabrikam.test&body=Hello+Kim"));
         await Ui.Run(() =>

@@ -45,6 +45,7 @@ static class Ui
 
     public static Task Run(Func<Task> f) => Run(async () => { await f(); return 0; });
     public static Task Run(Action a) => Run(() => { a(); return Task.CompletedTask; });
+    public static Task<T> Get<T>(Func<T> f) => Run(() => Task.FromResult(f()));
 
     /// <summary>Waits, checking on the UI thread, until the condition holds.</summary>
     public static async Task Until(Func<bool> condition, int seconds = 15)
@@ -137,6 +138,29 @@ sealed class Desk : IDisposable
         });
         await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any(m => Find<MessageList>(m).Items.Count > 0));
         return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
+    }
+
+    /// <summary>A fresh program, signed in, with its sidebar filled.</summary>
+    public static async Task<(Desk, MainForm)> SignedInAsync()
+    {
+        var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync();
+        await Ui.Until(() => Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
+        return (desk, main);
+    }
+
+    /// <summary>Selects the mail with this subject, as a click does, and waits for the reader to show it.</summary>
+    public static async Task Choose(MainForm main, string subject)
+    {
+        await Ui.Until(() => List(main).Items.Any(m => m.Subject == subject));
+        await Ui.Run(() =>
+        {
+            var list = List(main);
+            list.Select(list.Items.First(m => m.Subject == subject).Key);
+            main.ActiveControl = list;
+        });
+        await Ui.Until(() => Find<ReaderPane>(main).Shown?.Mail.Subject == subject);
     }
 
     /// <summary>Quits the program and starts it again on the same data folder.</summary>

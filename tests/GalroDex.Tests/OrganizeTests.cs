@@ -7,30 +7,9 @@ namespace GalroDex.Tests;
 [Collection("windows")]
 public class OrganizeTests
 {
-    static Task<T> On<T>(Func<T> f) => Ui.Run(() => Task.FromResult(f()));
-
     static Msg Server(Desk desk, string subject)
     {
         lock (desk.Stand.Store.Lock) return desk.Stand.Store.Messages.Single(m => m.Subject == subject);
-    }
-
-    static async Task<(Desk, MainForm)> StartAsync()
-    {
-        var desk = new Desk();
-        await desk.StartAsync();
-        return (desk, await desk.SignInAsync());
-    }
-
-    static async Task Choose(MainForm main, string subject)
-    {
-        await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == subject));
-        await Ui.Run(() =>
-        {
-            var list = Desk.List(main);
-            list.Select(list.Items.First(m => m.Subject == subject).Key);
-            main.ActiveControl = list;
-        });
-        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == subject);
     }
 
     static Task Tool(MainForm main, string text) => Ui.Run(() => Desk.Click(Desk.Button(Desk.Find<ReaderPane>(main), text)));
@@ -38,13 +17,13 @@ public class OrganizeTests
     [Fact]
     public async Task ReadAndUnreadReachTheRowTheCountAndTheServer()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Ui.Until(() => Server(desk, "Quarterly plan").Seen && Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread")));
         await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.U));
         await Ui.Until(() => !Server(desk, "Quarterly plan").Seen && Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
-        Assert.False(await On(() => Desk.List(main).Current!.Seen));
+        Assert.False(await Ui.Get(() => Desk.List(main).Current!.Seen));
         await Tool(main, "Mark read");
         await Ui.Until(() => Server(desk, "Quarterly plan").Seen && Desk.List(main).Current!.Seen);
     }
@@ -52,9 +31,9 @@ public class OrganizeTests
     [Fact]
     public async Task FlagsReachTheServer()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Spring offers");
+        await Desk.Choose(main, "Spring offers");
         await Ui.Run(() => Desk.Press(main, Keys.Insert));
         await Ui.Until(() => Server(desk, "Spring offers").Flagged && Desk.List(main).Current!.Flagged);
         await Tool(main, "Unflag");
@@ -66,39 +45,39 @@ public class OrganizeTests
     [Fact]
     public async Task ArchiveTakesTheMailAwayAndNotTwice()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Tool(main, "Archive");
         await Ui.Until(() => Server(desk, "Quarterly plan").Folder == "Archive" && Desk.Shown(main, "Archived.") is not null);
-        Assert.Equal("Spring offers", await On(() => Desk.List(main).Current?.Subject));
-        Assert.DoesNotContain("Quarterly plan", await On(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
+        Assert.Equal("Spring offers", await Ui.Get(() => Desk.List(main).Current?.Subject));
+        Assert.DoesNotContain("Quarterly plan", await Ui.Get(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
 
         await Ui.Run(() => Desk.ClickRow(main, "Archive"));
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Tool(main, "Archive");
         await Ui.Until(() => Desk.Shown(main, "Already in Archive.") is not null);
-        Assert.Contains("Quarterly plan", await On(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
+        Assert.Contains("Quarterly plan", await Ui.Get(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
     }
 
     [Fact]
     public async Task DeleteGoesToTrashThenForGoodAndNotFromAHelpedMailbox()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Ui.Run(() => Desk.Press(main, Keys.Delete));
         await Ui.Until(() => Server(desk, "Quarterly plan").Folder == "Trash" && Desk.Shown(main, "Moved to Trash.") is not null);
 
         await Ui.Run(() => Desk.ClickRow(main, "Trash"));
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Ui.Run(() => { Dialogs.Answer(DialogResult.OK); Desk.Press(main, Keys.Delete); });
         await Ui.Until(() => Desk.Shown(main, "Deleted.") is not null);
         Assert.Equal("Delete this email for good? It can't be brought back.", Dialogs.LastText);
         lock (desk.Stand.Store.Lock) Assert.DoesNotContain(desk.Stand.Store.Messages, m => m.Subject == "Quarterly plan");
 
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
-        await Choose(main, "Board meeting");
+        await Desk.Choose(main, "Board meeting");
         await Tool(main, "Mark unread");
         await Ui.Run(() => Desk.Press(main, Keys.Delete));
         await Ui.Until(() => Desk.Shown(main, "You can only read this mailbox.") is not null);
@@ -108,20 +87,20 @@ public class OrganizeTests
     [Fact]
     public async Task MoveListsTheFoldersAndSpamGoesBothWays()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Tool(main, "Move");
-        var lines = await On(() => Desk.Menu().Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList());
+        var lines = await Ui.Get(() => Desk.Menu().Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList());
         Assert.Equal(["Sent", "Archive", "Spam", "Trash", "Projects", "    2026"], lines);
         await Ui.Run(() => Desk.Pick("2026"));
         await Ui.Until(() => Server(desk, "Quarterly plan").Folder == "Projects/2026");
 
-        await Choose(main, "Spring offers");
+        await Desk.Choose(main, "Spring offers");
         await Ui.Run(() => { Desk.Call(main, "ListMenu", Point.Empty); Desk.Pick("Move to Spam"); });
         await Ui.Until(() => Server(desk, "Spring offers").Folder == "Junk");
         await Ui.Run(() => Desk.ClickRow(main, "Spam"));
-        await Choose(main, "Spring offers");
+        await Desk.Choose(main, "Spring offers");
         await Ui.Run(() => { Desk.Call(main, "ListMenu", Point.Empty); Desk.Pick("Not spam"); });
         await Ui.Until(() => Server(desk, "Spring offers").Folder == "INBOX");
     }
@@ -129,16 +108,16 @@ public class OrganizeTests
     [Fact]
     public async Task SnoozeSendsItsTimeRefusesThePastAndTheMailComesBack()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         await Tool(main, "Snooze");
         await Ui.Run(() => Desk.Pick("Tomorrow"));
         var tomorrow = new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(8)).ToUnixTimeMilliseconds();
         await Ui.Until(() => Server(desk, "Quarterly plan").WakeAt == tomorrow && Desk.Shown(main, "Snoozed until") is not null);
-        Assert.DoesNotContain("Quarterly plan", await On(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
+        Assert.DoesNotContain("Quarterly plan", await Ui.Get(() => Desk.List(main).Items.Select(m => m.Subject).ToList()));
 
-        await Choose(main, "Spring offers");
+        await Desk.Choose(main, "Spring offers");
         await Tool(main, "Snooze");
         await Ui.Run(() =>
         {
@@ -162,9 +141,9 @@ public class OrganizeTests
     [Fact]
     public async Task AFailedActionSaysWhyAndTheListShowsTheServer()
     {
-        var (desk, main) = await StartAsync();
+        var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         Server(desk, "Quarterly plan").Folder = "Archive";      // moved elsewhere meanwhile
         await Tool(main, "Flag");
         await Ui.Until(() => Desk.Shown(main, "That message was moved or deleted.") is not null

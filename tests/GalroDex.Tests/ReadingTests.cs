@@ -7,14 +7,6 @@ namespace GalroDex.Tests;
 [Collection("windows")]
 public class ReadingTests
 {
-    static Task<T> On<T>(Func<T> f) => Ui.Run(() => Task.FromResult(f()));
-
-    static Task Choose(MainForm main, string subject) => Ui.Run(() =>
-    {
-        var list = Desk.List(main);
-        list.Select(list.Items.First(m => m.Subject == subject).Key);
-    });
-
     [Fact]
     public async Task AFolderIsListedAndChosenAgainAtTheNextStart()
     {
@@ -24,12 +16,12 @@ public class ReadingTests
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s.Title == "2026"));
         await Ui.Run(() => Desk.ClickRow(main, "2026"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.Subject).SequenceEqual(["Kickoff"]));
-        Assert.Equal("2026 - GalroDex", await On(() => main.Text));
-        Assert.True(await On(() => Desk.All<Label>(main).Any(l => l.Text == "1 unread  ·  ana@galrodex.test")));
+        Assert.Equal("2026 - GalroDex", await Ui.Get(() => main.Text));
+        Assert.True(await Ui.Get(() => Desk.All<Label>(main).Any(l => l.Text == "1 unread  ·  ana@galrodex.test")));
 
         main = await desk.RestartAsync();
         await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Kickoff");
-        Assert.Equal("box|ana@galrodex.test|Projects/2026", await On(() => Desk.Find<Sidebar>(main).SelectedKey));
+        Assert.Equal("box|ana@galrodex.test|Projects/2026", await Ui.Get(() => Desk.Find<Sidebar>(main).SelectedKey));
     }
 
     [Fact]
@@ -41,7 +33,7 @@ public class ReadingTests
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.MailboxName).Distinct().Count() == 3);
-        Assert.True(await On(() => Desk.List(main).ShowMailbox));
+        Assert.True(await Ui.Get(() => Desk.List(main).ShowMailbox));
 
         await Ui.Run(() => Desk.ClickRow(main, "Sales"));
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
@@ -50,8 +42,7 @@ public class ReadingTests
 
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == "Board meeting"));
-        await Choose(main, "Board meeting");
-        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Board meeting");
+        await Desk.Choose(main, "Board meeting");
         await Ui.Run(() =>
         {
             var reader = Desk.Find<ReaderPane>(main);
@@ -76,14 +67,14 @@ public class ReadingTests
             Desk.Key(search.Box, Keys.Enter);
         });
         await Ui.Until(() => Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Subject.StartsWith("Weekly")));
-        Assert.Equal("Search - GalroDex", await On(() => main.Text));
+        Assert.Equal("Search - GalroDex", await Ui.Get(() => main.Text));
         await Ui.Run(() => Desk.Key(Desk.Box(main, "Search mail").Box, Keys.Escape));
         await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan");
 
         desk.Stand.Server.Dispose();
         main = await desk.RestartAsync();
         await Ui.Until(() => Desk.Shown(main, "You're offline") is not null);
-        Assert.Equal("Quarterly plan", await On(() => Desk.List(main).Items[0].Subject));
+        Assert.Equal("Quarterly plan", await Ui.Get(() => Desk.List(main).Items[0].Subject));
     }
 
     [Fact]
@@ -92,20 +83,20 @@ public class ReadingTests
         using var desk = new Desk();
         await desk.StartAsync();
         var main = await desk.SignInAsync();
-        var reader = await On(() => Desk.Find<ReaderPane>(main));
+        var reader = await Ui.Get(() => Desk.Find<ReaderPane>(main));
         await Ui.Until(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
         await Task.Delay(1000);                                   // after the watcher's first look
 
-        await Choose(main, "Spring offers");
+        await Desk.Choose(main, "Spring offers");
         await Ui.Until(() => Desk.Shown(reader, "Pictures from the internet") is not null);
         await Ui.Until(() => Desk.List(main).Items.Single(m => m.Subject == "Spring offers").Seen
                              && Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread")));
         await Ui.Run(() => Desk.Click(Desk.All<MoButton>(reader).First(b => b.Text == "Show images")));
         await Ui.Until(() => reader.Shown?.RemoteLoaded == true && Desk.Shown(reader, "Pictures") is null);
 
-        await Choose(main, "Verify your account");
+        await Desk.Choose(main, "Verify your account");
         await Ui.Until(() => Desk.Shown(reader, "This email says it's from your bank") is not null);
-        Assert.Contains("Sign in at the link", await On(() => Desk.Find<HtmlView>(reader).Controls[0].Text));
+        Assert.Contains("Sign in at the link", await Ui.Get(() => Desk.Find<HtmlView>(reader).Controls[0].Text));
 
         await Ui.Run(() => Desk.List(main).SelectAll());
         await Ui.Until(() => reader.Many.Count == 58 || reader.Many.Count == 50);
@@ -119,8 +110,7 @@ public class ReadingTests
         main = await desk.RestartAsync();
         await Ui.Run(() => Desk.ClickRow(main, "Inbox"));
         await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == "Verify your account"));
-        await Choose(main, "Verify your account");
-        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Verify your account");
+        await Desk.Choose(main, "Verify your account");
     }
 
     [Fact]
@@ -129,11 +119,11 @@ public class ReadingTests
         using var desk = new Desk();
         await desk.StartAsync();
         var main = await desk.SignInAsync();
-        await Choose(main, "Quarterly plan");
+        await Desk.Choose(main, "Quarterly plan");
         var shown = await Task.Run(async () =>
         {
             await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Attachments.Count == 2);
-            return await On(() => Desk.Find<ReaderPane>(main).Shown!);
+            return await Ui.Get(() => Desk.Find<ReaderPane>(main).Shown!);
         });
         var temp = Path.Combine(Path.GetTempPath(), "GalroDex");
         var before = Directory.Exists(temp) ? Directory.GetFiles(temp, "*", SearchOption.AllDirectories) : [];
@@ -153,6 +143,6 @@ public class ReadingTests
 
         desk.Stand.Server.Dispose();
         await Ui.Run(() => Desk.CallAsync(main, "SaveAttachmentAsync", shown, shown.Attachments[0], true));
-        Assert.NotNull(await On(() => Desk.Shown(main, "No connection to GalroDex")));
+        Assert.NotNull(await Ui.Get(() => Desk.Shown(main, "No connection to GalroDex")));
     }
 }
