@@ -10,9 +10,8 @@ public class ReadingTests
     [Fact]
     public async Task AFolderIsListedAndChosenAgainAtTheNextStart()
     {
-        using var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
+        var (desk, main) = await Desk.SignedInAsync();
+        using var _ = desk;
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s.Title == "2026"));
         await Ui.Run(() => Desk.ClickRow(main, "2026"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.Subject).SequenceEqual(["Kickoff"]));
@@ -27,10 +26,8 @@ public class ReadingTests
     [Fact]
     public async Task AllInboxesListsEveryMailboxAndHelpedOnesAreReadOnly()
     {
-        using var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
-        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
+        var (desk, main) = await Desk.SignedInAsync();
+        using var _ = desk;
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.MailboxName).Distinct().Count() == 3);
         Assert.True(await Ui.Get(() => Desk.List(main).ShowMailbox));
@@ -54,9 +51,8 @@ public class ReadingTests
     [Fact]
     public async Task TheListPagesSearchesAndShowsWhatWasSavedWhenOffline()
     {
-        using var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
+        var (desk, main) = await Desk.SignedInAsync();
+        using var _ = desk;
         await Ui.Run(() => Desk.List(main).ScrollTo(int.MaxValue));
         await Ui.Until(() => Desk.List(main).Items.Count == 58 && Desk.List(main).Items.All(m => m.Preview.Length > 0));
 
@@ -80,9 +76,8 @@ public class ReadingTests
     [Fact]
     public async Task ReadingShowsTheMailMarksItReadAndKeepsItForOffline()
     {
-        using var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
+        var (desk, main) = await Desk.SignedInAsync();
+        using var _ = desk;
         var reader = await Ui.Get(() => Desk.Find<ReaderPane>(main));
         await Ui.Until(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
         await Task.Delay(1000);                                   // after the watcher's first look
@@ -116,9 +111,8 @@ public class ReadingTests
     [Fact]
     public async Task AttachmentsOpenFromATempFolderAndRiskyOnesAskFirst()
     {
-        using var desk = new Desk();
-        await desk.StartAsync();
-        var main = await desk.SignInAsync();
+        var (desk, main) = await Desk.SignedInAsync();
+        using var _ = desk;
         await Desk.Choose(main, "Quarterly plan");
         var shown = await Task.Run(async () =>
         {
