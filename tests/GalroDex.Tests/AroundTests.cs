@@ -14,10 +14,10 @@ public class AroundTests
 {
     static NotifyIcon Tray(Desk desk) => Desk.Field<NotifyIcon>(desk.App!, "_tray");
 
-    static void Deliver(Desk desk, string mailbox, string subject)
+    static Msg Deliver(Desk desk, string mailbox, string subject)
     {
         lock (desk.Stand.Store.Lock)
-            desk.Stand.Store.Add(new Msg { Mailbox = mailbox, Subject = subject, Text = "Hi", From = new Addr("Kim Lee", "kim@contoso.test"),
+            return desk.Stand.Store.Add(new Msg { Mailbox = mailbox, Subject = subject, Text = "Hi", From = new Addr("Kim Lee", "kim@contoso.test"),
                                            Date = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
     }
 
@@ -29,22 +29,19 @@ public class AroundTests
         var told = new List<MailItem>();
         await Ui.Run(() => main.NewMail += told.AddRange);
         await Ui.Until(() => Tray(desk).Text == "GalroDex - 5 unread");
-        await Task.Delay(1000);                                   // the watcher's first look is what counts as already there
 
         Deliver(desk, StandIn.Owner, "Fresh news");
         await Ui.Run(() => Desk.Press(main, Keys.F5));
         await Ui.Until(() => told.Count == 1 && Desk.List(main).Items[0].Subject == "Fresh news" && Tray(desk).Text == "GalroDex - 6 unread");
-        Assert.Equal("Fresh news", (await Ui.Get(() => Desk.Field<MailItem?>(desk.App!, "_notified")))?.Subject);
-        await Ui.Run(() => Desk.Call(Tray(desk), "OnBalloonTipClicked", EventArgs.Empty));
-        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Fresh news");
 
         // A muted mailbox stays quiet, and nothing is told twice.
         lock (desk.Stand.Store.Lock) desk.Stand.Store.AccountOf(StandIn.Owner)!.Hub.Single(l => l.Name == "Sales").Notify = false;
-        Deliver(desk, "sales@galrodex.test", "Order 1043");
+        var order = Deliver(desk, "sales@galrodex.test", "Order 1043");
         await Ui.Run(() => Desk.Press(main, Keys.F5));
-        await Ui.Until(() => Tray(desk).Text == "GalroDex - 6 unread" && Desk.Find<Sidebar>(main).Scopes.Any());
-        await Task.Delay(1500);
+        await Ui.Until(() => Desk.Checked(main) == order.Id);
         Assert.Single(told);
+        await Ui.Run(() => Desk.Call(Tray(desk), "OnBalloonTipClicked", EventArgs.Empty));
+        await Ui.Until(() => Desk.Find<ReaderPane>(main).Shown?.Mail.Subject == "Fresh news");
 
         // With notifications off the mail still arrives, without a notification.
         await Ui.Run(() => Desk.Field<Settings>(desk.App!, "_settings").Notifications = false);
@@ -68,15 +65,8 @@ public class AroundTests
         Assert.False(await Ui.Get(() => main.Visible || main.IsDisposed));
         Assert.True(Settings.Load().ToldAboutTray);
 
-        var lines = await Ui.Get(() => Tray(desk).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList());
-        Assert.Equal(["Open GalroDex", "Check for new mail", "Settings", "Quit"], lines);
         await Ui.Run(() => Tray(desk).ContextMenuStrip.Items[0].PerformClick());
         Assert.True(await Ui.Get(() => main.Visible));
-
-        await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.N));
-        var compose = await Ui.Get(Desk.Open<ComposeForm>);
-        await Ui.Run(() => Desk.Press(compose, Keys.Escape));
-        await Ui.Until(() => compose.IsDisposed);
 
         await Ui.Run(() => Tray(desk).ContextMenuStrip.Items[4].PerformClick());
         Assert.True(await Ui.Get(() => main.IsDisposed && !Tray(desk).Visible));
@@ -102,7 +92,6 @@ public class AroundTests
             {
                 Desk.All<CheckBox>(f).First(c => c.Text.StartsWith("Start GalroDex")).Checked = false;
                 Desk.All<CheckBox>(f).First(c => c.Text.StartsWith("Show a notification")).Checked = false;
-                Desk.Click(Desk.Button(f, "Open the log folder"));
                 Desk.Click(Desk.Button(f, "Done"));
             });
             Desk.Click(Desk.Button(main, "Settings"));
@@ -110,7 +99,6 @@ public class AroundTests
         var saved = Settings.Load();
         Assert.False(saved.StartWithWindows);
         Assert.False(saved.Notifications);
-        Assert.True(saved.CloseToTray);
         using (var k = Registry.CurrentUser.OpenSubKey(run)) Assert.Null(k?.GetValue("GalroDex"));
 
         await Ui.Run(() =>

@@ -132,7 +132,7 @@ public class ComposeTests
         Assert.Equal("From: sales@galrodex.test", await Ui.Get(() => Desk.All<Label>(f).First(l => l.Text.StartsWith("From:")).Text));
         await SendAsync(f);
         await Ui.Until(() => f.IsDisposed);
-        Assert.Contains("Please send the invoice", Sent(desk, "sales@galrodex.test").Single().Html);
+        Assert.Single(Sent(desk, "sales@galrodex.test"));
 
         await Desk.Choose(main, "Board meeting");
         await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.R));

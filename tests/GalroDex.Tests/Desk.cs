@@ -3,6 +3,7 @@ using System.Reflection;
 using GalroDex.App;
 using GalroDex.App.Ui;
 using GalroDex.Core.Api;
+using GalroDex.Core.Store;
 using GalroDex.Core.Util;
 
 namespace GalroDex.Tests;
@@ -140,13 +141,17 @@ sealed class Desk : IDisposable
         return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
     }
 
-    /// <summary>A fresh program, signed in, with its sidebar filled.</summary>
+    /// <summary>The newest All inboxes mail the window's background check has gone through: the last thing a check sets.</summary>
+    public static long? Checked(MainForm main) =>
+        Field<long?>(Field<NewMailTracker>(Field<MailWatcher>(main, "_watcher"), "_tracker"), "_hubMax");
+
+    /// <summary>A fresh program, signed in, with its sidebar filled and its first background check done.</summary>
     public static async Task<(Desk, MainForm)> SignedInAsync()
     {
         var desk = new Desk();
         await desk.StartAsync();
         var main = await desk.SignInAsync();
-        await Ui.Until(() => Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope));
+        await Ui.Until(() => Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope) && Checked(main) is not null);
         return (desk, main);
     }
 

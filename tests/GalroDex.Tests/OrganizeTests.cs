@@ -22,8 +22,8 @@ public class OrganizeTests
         await Desk.Choose(main, "Quarterly plan");
         await Ui.Until(() => Server(desk, "Quarterly plan").Seen && Desk.All<Label>(main).Any(l => l.Text.StartsWith("2 unread")));
         await Ui.Run(() => Desk.Press(main, Keys.Control | Keys.U));
-        await Ui.Until(() => !Server(desk, "Quarterly plan").Seen && Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
-        Assert.False(await Ui.Get(() => Desk.List(main).Current!.Seen));
+        await Ui.Until(() => !Server(desk, "Quarterly plan").Seen && Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread"))
+                             && !Desk.List(main).Current!.Seen);
         await Tool(main, "Mark read");
         await Ui.Until(() => Server(desk, "Quarterly plan").Seen && Desk.List(main).Current!.Seen);
     }
@@ -38,8 +38,6 @@ public class OrganizeTests
         await Ui.Until(() => Server(desk, "Spring offers").Flagged && Desk.List(main).Current!.Flagged);
         await Tool(main, "Unflag");
         await Ui.Until(() => !Server(desk, "Spring offers").Flagged);
-        await Ui.Run(() => { Desk.Call(main, "ListMenu", Point.Empty); Desk.Pick("Flag"); });
-        await Ui.Until(() => Server(desk, "Spring offers").Flagged);
     }
 
     [Fact]

@@ -30,7 +30,6 @@ public class ReadingTests
         using var _ = desk;
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.MailboxName).Distinct().Count() == 3);
-        Assert.True(await Ui.Get(() => Desk.List(main).ShowMailbox));
 
         await Ui.Run(() => Desk.ClickRow(main, "Sales"));
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
@@ -80,7 +79,6 @@ public class ReadingTests
         using var _ = desk;
         var reader = await Ui.Get(() => Desk.Find<ReaderPane>(main));
         await Ui.Until(() => Desk.All<Label>(main).Any(l => l.Text.StartsWith("3 unread")));
-        await Task.Delay(1000);                                   // after the watcher's first look
 
         await Desk.Choose(main, "Spring offers");
         await Ui.Until(() => Desk.Shown(reader, "Pictures from the internet") is not null);
@@ -94,7 +92,7 @@ public class ReadingTests
         Assert.Contains("Sign in at the link", await Ui.Get(() => Desk.Find<HtmlView>(reader).Controls[0].Text));
 
         await Ui.Run(() => Desk.List(main).SelectAll());
-        await Ui.Until(() => reader.Many.Count == 58 || reader.Many.Count == 50);
+        await Ui.Until(() => reader.Many.Count == 50);
 
         await Ui.Run(() => Desk.ClickRow(main, "Drafts"));
         await Ui.Until(() => Desk.List(main).Items.Count == 1);

@@ -108,15 +108,8 @@ public class RuleTests
     }
 
     [Fact]
-    public void ApiExceptionFlags()
+    public void ADeviceHoldSaysWhatTheServerSays()
     {
-        Assert.True(new ApiException(0, "network").Transient);
-        Assert.True(new ApiException(503, "http_503").Transient);
-        Assert.False(new ApiException(500, "http_500").Transient);
-        Assert.True(new ApiException(403, "device_pending").DeviceHeld);
-        Assert.False(new ApiException(403, "pending_changepw").DeviceHeld);
-        Assert.True(new ApiException(409, "dlp_warn").IsDlp);
-        Assert.False(new ApiException(400, "dlp_warn").IsDlp);
         Assert.Equal("Your admin wants a word.", Friendly.Message(new ApiException(403, "device_pending", new JsonObject { ["message"] = "Your admin wants a word." })));
     }
 

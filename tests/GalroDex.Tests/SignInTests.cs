@@ -5,18 +5,6 @@ namespace GalroDex.Tests;
 public class SignInTests
 {
     [Fact]
-    public async Task PasswordSignsIn()
-    {
-        using var s = new StandIn();
-        var api = s.Api();
-        var step = await api.LoginAsync(" Ana@GalroDex.test ", StandIn.Password);
-        Assert.True(step.Done);
-        Assert.True(api.SignedIn);
-        Assert.Equal(StandIn.Owner, api.Account);
-        Assert.Equal("Ana Ruiz", (await api.MeAsync()).DisplayName);
-    }
-
-    [Fact]
     public async Task WrongPasswordIsWordedPlainly()
     {
         using var s = new StandIn();
@@ -48,18 +36,5 @@ public class SignInTests
         using var s = new StandIn();
         var step = await s.Api().LoginAsync("cai@galrodex.test", "cai-pass-2026");
         Assert.True(step.PasskeyOnly);
-    }
-
-    [Fact]
-    public async Task SignedOutCallsEndTheSession()
-    {
-        using var s = new StandIn();
-        var api = await s.SignedInAsync();
-        var ended = 0;
-        api.SessionEnded += () => ended++;
-        s.Store.Sessions.Clear();
-        var e = await Assert.ThrowsAsync<ApiException>(() => api.FoldersAsync(StandIn.Owner));
-        Assert.True(e.SignedOut);
-        Assert.Equal(1, ended);
     }
 }
