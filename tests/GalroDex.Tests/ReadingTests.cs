@@ -64,7 +64,8 @@ public class ReadingTests
         await Ui.Until(() => Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Subject.StartsWith("Weekly")));
         Assert.Equal("Search - GalroDex", await Ui.Get(() => main.Text));
         await Ui.Run(() => Desk.Key(Desk.Box(main, "Search mail").Box, Keys.Escape));
-        await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan");
+        await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan"      // the first page again, loaded
+                             && Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Preview.Length > 0));
 
         desk.Stand.Server.Dispose();
         main = await desk.RestartAsync();
