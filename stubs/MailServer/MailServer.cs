@@ -381,7 +381,7 @@ public sealed class MailServer : IDisposable
         var mail = new Msg
         {
             Mailbox = from.ToLowerInvariant(), Folder = Store.FolderOf(from, @"\Sent"), Seen = true, From = new Addr(name, from.ToLowerInvariant()),
-            To = to, Cc = cc, Subject = subject, Html = html, Atts = atts, Date = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            To = to, Cc = cc, Bcc = bcc, Subject = subject, Html = html, Atts = atts, Date = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             References = (b["references"] as JsonArray)?.Select(x => x?.ToString() ?? "").ToList() ?? [],
         };
         return (mail, orig, mode);
@@ -390,7 +390,7 @@ public sealed class MailServer : IDisposable
     /// <summary>Into Sent, the original marked answered, and a copy into the Inbox of every recipient this server holds.</summary>
     void Deliver(Msg mail, Msg? orig, string mode)
     {
-        var rcpt = mail.To.Concat(mail.Cc).Select(a => a.Address).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var rcpt = mail.To.Concat(mail.Cc).Concat(mail.Bcc).Select(a => a.Address).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         Store.Add(mail);
         if (orig != null && mode is "reply" or "hubreply") orig.Answered = true;
         foreach (var r in rcpt.Where(r => Store.Boxes.ContainsKey(r) || Store.AccountOf(r) != null))

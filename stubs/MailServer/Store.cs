@@ -19,7 +19,7 @@ public sealed class Msg
     public long Id, Uid, Date;
     public string Mailbox = "", Folder = "INBOX", Subject = "", Text = "", Html = "", MessageId = "";
     public Addr From = new("", "");
-    public List<Addr> To = [], Cc = [], ReplyTo = [];
+    public List<Addr> To = [], Cc = [], Bcc = [], ReplyTo = [];
     public List<string> References = [];
     public bool Seen, Flagged, Answered, Draft;
     public List<Att> Atts = [];
@@ -77,6 +77,7 @@ public sealed class Store
                 Email = Str(a, "email"), Password = Str(a, "password"), DisplayName = Str(a, "displayName"),
                 Signature = Str(a!["signature"], "text"), SignatureOnReply = a["signature"]?["onReply"]?.GetValue<bool>() ?? false,
                 Passkey = a["passkey"]?.GetValue<bool>() ?? false, Totp = a["totp"]?.GetValue<string>(),
+                Pending = a["pending"]?.GetValue<string>(), Device = a["device"]?.GetValue<string>(),
                 Recovery = Strings(a["recovery"]), SendAs = Strings(a["sendAs"]),
             };
             foreach (var l in a["hub"]?.AsArray() ?? [])
@@ -102,7 +103,8 @@ public sealed class Store
                     {
                         Mailbox = box.Address, Folder = Str(m, "folder", "INBOX"), Subject = Fill("subject"), Text = Fill("text"),
                         Html = Fill("html"), From = AddrOf(m["from"]), To = m["to"]?.AsArray().Select(AddrOf).ToList() ?? [],
-                        Cc = m["cc"]?.AsArray().Select(AddrOf).ToList() ?? [], Seen = m["seen"]?.GetValue<bool>() ?? false,
+                        Cc = m["cc"]?.AsArray().Select(AddrOf).ToList() ?? [], ReplyTo = m["replyTo"]?.AsArray().Select(AddrOf).ToList() ?? [],
+                        Seen = m["seen"]?.GetValue<bool>() ?? false,
                         Flagged = m["flagged"]?.GetValue<bool>() ?? false, Draft = m["draft"]?.GetValue<bool>() ?? false,
                         Warning = m["warning"]?.GetValue<string>(),
                         Date = now - ((m["ago"]?.GetValue<long>() ?? 60) + (n - 1) * 90) * 60_000,

@@ -115,21 +115,17 @@ public class AroundTests
     [Fact]
     public async Task AnEndedSessionSignsOutAndHeldAccessShowsWhy()
     {
-        var (desk, main) = await Desk.SignedInAsync();
-        using var _ = desk;
-        lock (desk.Stand.Store.Lock) desk.Stand.Store.Sessions.Clear();
-        await Ui.Run(() => Desk.Press(main, Keys.F5));
-        await Ui.Until(() => Application.OpenForms.OfType<SignInForm>().Any(f => Desk.Box(f, "Email").Text == StandIn.Owner));
-        Assert.False(File.Exists(AppInfo.SessionFile));
-
-        main = await desk.SignInAsync();
-        var account = desk.Stand.Store.AccountOf(StandIn.Owner)!;
-        lock (desk.Stand.Store.Lock) account.Device = "device_pending";
-        await Ui.Run(() => Desk.Press(main, Keys.F5));
+        using var desk = new Desk();
+        await desk.StartAsync();
+        var main = await desk.SignInAsync("fay@galrodex.test", "fay-pass-2026");
         await Ui.Until(() => Desk.Shown(main, "Your admin has to approve this computer first.") is not null);
 
-        lock (desk.Stand.Store.Lock) { account.Device = null; account.Pending = "changepw"; }
-        main = await desk.RestartAsync();
+        lock (desk.Stand.Store.Lock) desk.Stand.Store.Sessions.Clear();
+        await Ui.Run(() => Desk.Press(main, Keys.F5));
+        await Ui.Until(() => Application.OpenForms.OfType<SignInForm>().Any(f => Desk.Box(f, "Email").Text == "fay@galrodex.test"));
+        Assert.False(File.Exists(AppInfo.SessionFile));
+
+        main = await desk.SignInAsync("eli@galrodex.test", "eli-pass-2026");
         await Ui.Until(() => Desk.Shown(main, "Choose a new password for this account") is { } b && b.Controls.Cast<Control>().Any(c => c.Visible && c.Text == "Open galrodex.com"));
     }
 

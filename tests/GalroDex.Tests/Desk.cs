@@ -127,17 +127,17 @@ sealed class Desk : IDisposable
         Call(side, "RowMouseUp", i, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
     }
 
-    /// <summary>Signs in through the sign-in window and waits for the Inbox to be listed.</summary>
-    public async Task<MainForm> SignInAsync()
+    /// <summary>Signs in through the sign-in window and waits for the mail window.</summary>
+    public async Task<MainForm> SignInAsync(string email = StandIn.Owner, string password = StandIn.Password)
     {
         await Ui.Run(async () =>
         {
             var form = Open<SignInForm>();
-            Box(form, "Email").Text = StandIn.Owner;
-            Box(form, "Password").Text = StandIn.Password;
+            Box(form, "Email").Text = email;
+            Box(form, "Password").Text = password;
             await form.GoAsync();
         });
-        await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any(m => Find<MessageList>(m).Items.Count > 0));
+        await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any());
         return await Ui.Run(() => Task.FromResult(Open<MainForm>()));
     }
 
@@ -145,13 +145,13 @@ sealed class Desk : IDisposable
     public static long? Checked(MainForm main) =>
         Field<long?>(Field<NewMailTracker>(Field<MailWatcher>(main, "_watcher"), "_tracker"), "_hubMax");
 
-    /// <summary>A fresh program, signed in, with its sidebar filled and its first background check done.</summary>
+    /// <summary>A fresh program, signed in, with its Inbox listed, its sidebar filled and its first background check done.</summary>
     public static async Task<(Desk, MainForm)> SignedInAsync()
     {
         var desk = new Desk();
         await desk.StartAsync();
         var main = await desk.SignInAsync();
-        await Ui.Until(() => Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope) && Checked(main) is not null);
+        await Ui.Until(() => List(main).Items.Count > 0 && Find<Sidebar>(main).Scopes.Any(s => s is AllInboxesScope) && Checked(main) is not null);
         return (desk, main);
     }
 

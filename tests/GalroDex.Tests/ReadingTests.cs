@@ -31,10 +31,13 @@ public class ReadingTests
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.MailboxName).Distinct().Count() == 3);
 
+        lock (desk.Stand.Store.Lock) desk.Stand.Store.Messages.Single(m => m.Subject == "Order 900").Seen = false;
         await Ui.Run(() => Desk.ClickRow(main, "Sales"));
         await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
         await Ui.Run(() => Desk.ClickRow(main, "Archive", s => s is FolderScope { Mailbox: "sales@galrodex.test" }));
         await Ui.Until(() => Desk.List(main).Items.Select(m => m.Subject).SequenceEqual(["Order 900"]));
+        await Desk.Choose(main, "Order 900");
+        await Ui.Until(() => { lock (desk.Stand.Store.Lock) return desk.Stand.Store.Messages.Single(m => m.Subject == "Order 900").Seen; });
 
         await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
         await Ui.Until(() => Desk.List(main).Items.Any(m => m.Subject == "Board meeting"));

@@ -13,7 +13,7 @@ public class StartTests
         await desk.StartAsync();
         await Ui.Run(() => Assert.False(Application.OpenForms.OfType<MainForm>().Any()));
         var main = await desk.SignInAsync();
-        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s.Title == "2026"));
+        await Ui.Until(() => Desk.Find<Sidebar>(main).Scopes.Any(s => s.Title == "2026") && Desk.List(main).Items.Count > 0);
         await Ui.Run(() =>
         {
             Assert.Empty(Application.OpenForms.OfType<SignInForm>());

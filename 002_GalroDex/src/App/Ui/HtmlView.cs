@@ -21,7 +21,6 @@ internal sealed class HtmlView : Panel
     private readonly WebView2? _web;
     private readonly TextBox? _text;
     private Task? _ready;
-    private bool _resourcesInPage;
 
     public event Action<string>? MailtoClicked;
 
@@ -75,8 +74,7 @@ internal sealed class HtmlView : Panel
         _text.ForeColor = Theme.P.Ink;
     }
 
-    /// <summary>The page, or in the text box the text. <paramref name="resourcesYet"/>: the page already holds its
-    /// images, so nothing is fetched for it.</summary>
+    /// <summary>The page, or in the text box the text.</summary>
     public async Task ShowAsync(string page, bool resourcesYet, string text)
     {
         if (_text is not null)
@@ -86,7 +84,6 @@ internal sealed class HtmlView : Panel
             return;
         }
         await EnsureReadyAsync();
-        _resourcesInPage = resourcesYet;
         _web!.CoreWebView2.NavigateToString(page);
     }
 
@@ -119,7 +116,6 @@ internal sealed class HtmlView : Panel
             var deferral = e.GetDeferral();
             try
             {
-                if (_resourcesInPage) throw new ApiException(404, "not_found");
                 var (data, mime, _) = await _api.DownloadAsync(new Uri(e.Request.Uri).PathAndQuery);
                 e.Response = core.Environment.CreateWebResourceResponse(new MemoryStream(data), 200, "OK", "Content-Type: " + mime);
             }

@@ -334,7 +334,7 @@ public sealed class MailApi {
       ? $"/hub/items/{m.HubId}?{rq}&{seen}"
       : IsOwn(m.Mailbox)
         ? $"/message/{Enc(m.Folder)}/{m.Uid}?{rq}&{seen}"
-        : $"/hub/box/{Enc(m.Mailbox)}/message?folder={Enc(m.Folder)}&uid={m.Uid}&{rq}";
+        : $"/hub/box/{Enc(m.Mailbox)}/message?folder={Enc(m.Folder)}&uid={m.Uid}&{rq}&{seen}";
     var o = await JsonAsync(HttpMethod.Get, path, null, ct).ConfigureAwait(false);
     if (J.StrN(o, "error") is {} err) throw new ApiException(404, err, o);
     var full = ParseFull(o as JsonObject ?? new JsonObject(), m);
