@@ -369,7 +369,6 @@ public sealed class MailServer : IDisposable
         {
             html += $"<br><div>---------- Forwarded message ----------<br>From: {WebUtility.HtmlEncode(orig.From.Address)}<br>Subject: {WebUtility.HtmlEncode(orig.Subject)}</div>"
                   + (orig.Html.Length > 0 ? orig.Html : WebUtility.HtmlEncode(orig.Text));
-            subject = Regex.IsMatch(orig.Subject, "^fwd?:", RegexOptions.IgnoreCase) ? orig.Subject : "Fwd: " + orig.Subject;
             atts.AddRange(orig.Atts);
         }
         if (atts.Sum(a => (long)a.Data.Length) > 25L * 1024 * 1024) throw new Fail(413, "too_large");

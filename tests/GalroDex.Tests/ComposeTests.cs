@@ -154,6 +154,14 @@ public class ComposeTests
         var sent = Sent(desk, "ana@galrodex.test").Single(m => m.Subject == "Fwd: Quarterly plan");
         Assert.Equal(["plan.txt", "setup.exe"], sent.Atts.Select(a => a.Name));
         Assert.Contains("Forwarded message", sent.Html);
+
+        await Ui.Run(() => Desk.ClickRow(main, "All inboxes"));
+        await Desk.Choose(main, "Order 1042");
+        f = await OpenAsync(() => Desk.Press(main, Keys.Control | Keys.Shift | Keys.F));
+        await Ui.Run(() => { Desk.Box(f, "To").Text = "raj@fabrikam.test"; Desk.Box(f, "Subject").Text = "Order 1042 for Raj"; });
+        await SendAsync(f);
+        await Ui.Until(() => f.IsDisposed);
+        Assert.Equal("Order 1042 for Raj", Sent(desk, "sales@galrodex.test").Single().Subject);
     }
 
     [Fact]

@@ -611,7 +611,7 @@ public sealed class MailApi {
     }
     var h = new JsonObject {
       ["folder"] = mail.Folder, ["uid"] = mail.Uid,
-      ["to"] = Arr(to), ["cc"] = Arr(cc), ["html"] = html, ["attachments"] = Files(files),
+      ["to"] = Arr(to), ["cc"] = Arr(cc), ["subject"] = subject, ["html"] = html, ["attachments"] = Files(files),
       ["undoSeconds"] = 0,
     };
     if (dlpAck) h["dlpAck"] = true;
