@@ -1,6 +1,7 @@
 using GalroDex.App;
 using GalroDex.App.Ui;
 using GalroDex.Core.Api;
+using GalroDex.Core.Store;
 
 namespace GalroDex.Tests;
 
@@ -57,6 +58,7 @@ public class ReadingTests
         using var _ = desk;
         await Ui.Run(() => Desk.List(main).ScrollTo(int.MaxValue));
         await Ui.Until(() => Desk.List(main).Items.Count == 58 && Desk.List(main).Items.All(m => m.Preview.Length > 0));
+        var ver = await Ui.Get(() => Desk.Field<int>(main, "_listVersion"));
 
         await Ui.Run(() =>
         {
@@ -66,6 +68,13 @@ public class ReadingTests
         });
         await Ui.Until(() => Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Subject.StartsWith("Weekly")));
         Assert.Equal("Search - GalroDex", await Ui.Get(() => main.Text));
+        // Previews for the plain list that come back while the search is shown are not saved as the search's rows.
+        var cache = await Ui.Get(() => Desk.Field<MailCache>(main, "_cache"));
+        var key = await Ui.Get(() => (string)Desk.Call(main, "ListKey", Desk.Field<MailScope>(main, "_scope"), "")!);
+        var plain = cache.List(key)!;
+        plain.ForEach(m => m.Preview = "");
+        await Ui.Run(() => Desk.CallAsync(main, "FillPreviewsAsync", Desk.Field<MailScope>(main, "_scope"), key, plain, ver));
+        Assert.Contains(cache.List(key)!, m => m.Subject == "Quarterly plan");
         await Ui.Run(() => Desk.Key(Desk.Box(main, "Search mail").Box, Keys.Escape));
         await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan"      // the first page again, loaded
                              && Desk.List(main).Items.Count == 50 && Desk.List(main).Items.All(m => m.Preview.Length > 0));

@@ -700,7 +700,7 @@ internal sealed class MainForm : Form
         try
         {
             Dictionary<long, string> found = await _api.PreviewsAsync(f.Folder, need.Select(x => x.Uid!.Value).ToList());
-            if (ver != _listVersion && _scope.Key != s.Key)
+            if (ver != _listVersion || _scope.Key != s.Key)
             {
                 return;
             }
