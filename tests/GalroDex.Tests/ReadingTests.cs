@@ -70,10 +70,11 @@ public class ReadingTests
         Assert.Equal("Search - GalroDex", await Ui.Get(() => main.Text));
         // Previews for the plain list that come back while the search is shown are not saved as the search's rows.
         var cache = await Ui.Get(() => Desk.Field<MailCache>(main, "_cache"));
-        var key = await Ui.Get(() => (string)Desk.Call(main, "ListKey", Desk.Field<MailScope>(main, "_scope"), "")!);
+        var scope = await Ui.Get(() => Desk.Field<MailScope>(main, "_scope"));
+        var key = await Ui.Get(() => (string)Desk.Call(main, "ListKey", scope, "")!);
         var plain = cache.List(key)!;
         plain.ForEach(m => m.Preview = "");
-        await Ui.Run(() => Desk.CallAsync(main, "FillPreviewsAsync", Desk.Field<MailScope>(main, "_scope"), key, plain, ver));
+        await Ui.Run(() => Desk.CallAsync(main, "FillPreviewsAsync", scope, key, plain, ver));
         Assert.Contains(cache.List(key)!, m => m.Subject == "Quarterly plan");
         await Ui.Run(() => Desk.Key(Desk.Box(main, "Search mail").Box, Keys.Escape));
         await Ui.Until(() => Desk.List(main).Items.FirstOrDefault()?.Subject == "Quarterly plan"      // the first page again, loaded
