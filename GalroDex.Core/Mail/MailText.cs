@@ -158,7 +158,7 @@ public static class MailText
 
     /// <summary>
     /// A comma-separated header value as its independent addresses, keeping <c>"Last, First" &lt;a@b&gt;</c> whole.
-    /// A quoted comma stays in the field, and a comma inside <c>&lt;...&gt;</c> too: both are one address to RFC 5322 (folio-eid).
+    /// A quoted comma stays in the field, and a comma inside <c>&lt;...&gt;</c> too: both are one address to RFC 5322.
     /// </summary>
     public static List<string> SplitAddresses(string? s)
     {

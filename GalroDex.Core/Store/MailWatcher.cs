@@ -59,7 +59,7 @@ public sealed class MailWatcher : IDisposable
 
     readonly SemaphoreSlim _kick = new(0, 1);
 
-    /// <summary>Check now, without waiting for the next tick. A no-op if a check is already due (folio-mzm).</summary>
+    /// <summary>Check now, without waiting for the next tick. A no-op if a check is already due.</summary>
     public void CheckNow()
     {
         try { if (_kick.CurrentCount == 0) _kick.Release(); }
@@ -138,7 +138,7 @@ public sealed class MailWatcher : IDisposable
         Hub?.Invoke(hub);
         if (!hub.Enabled) return;
 
-        // unreadTotal alone misses a mail going read in one mailbox while arriving in another (folio-3ui), so a
+        // unreadTotal alone misses a mail going read in one mailbox while arriving in another, so a
         // listing every tenth check catches what the summary cannot see.
         _hubChecks++;
         if (hub.UnreadTotal == _hubUnread && _hubChecks % 10 != 0) return;
