@@ -332,7 +332,7 @@ internal sealed partial class ComposeForm : Form
 
     private string FromAddress => _kind == ComposeKind.New
 
-        ? _ctx.FromChoices[Math.Max(0, _from.SelectedIndex)].Item1
+        ? _ctx.FromChoices[Math.Max(0, _from.SelectedIndex)].Address
 
         : _orig!.Mail.Mailbox;
 

@@ -90,7 +90,7 @@ internal sealed class MainForm : Form
         KeyPreview = true;
         MinimumSize = new Size(Theme.S(this, 860), Theme.S(this, 520));
         StartPosition = FormStartPosition.Manual;
-        RestoreBounds_();
+        RestoreWindow();
         BuildLayout();
         Wire();
 
@@ -201,7 +201,7 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>The last window placement, kept on its monitor when that monitor is still there.</summary>
-    private void RestoreBounds_()
+    private void RestoreWindow()
     {
         Settings s = _settings;
         Rectangle work = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);

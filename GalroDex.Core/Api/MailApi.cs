@@ -487,7 +487,7 @@ public sealed class MailApi {
       await CallAsync(HttpMethod.Post, path, body, ct).ConfigureAwait(false);
     }
     foreach (var group in usable.Where(m => !UsesAct(m, action))
-      .GroupBy(m => (m.Mailbox.ToLowerInvariant(), m.Folder, own: IsOwn(m.Mailbox) && m.HubId == null))) {
+      .GroupBy(m => (mailbox: m.Mailbox.ToLowerInvariant(), m.Folder, own: IsOwn(m.Mailbox) && m.HubId == null))) {
       var uids = new JsonArray();
       foreach (var m in group) uids.Add(m.Uid);
       var body = group.Key.own
@@ -496,7 +496,7 @@ public sealed class MailApi {
       body["uids"] = uids;
       body["action"] = action;
       if (target != null) body["target"] = target;
-      var path = group.Key.own ? "/messages/action" : "/hub/box/" + Enc(group.Key.Item1) + "/action";
+      var path = group.Key.own ? "/messages/action" : "/hub/box/" + Enc(group.Key.mailbox) + "/action";
       await CallAsync(HttpMethod.Post, path, body, ct).ConfigureAwait(false);
     }
   }
@@ -504,7 +504,7 @@ public sealed class MailApi {
   public async Task SnoozeAsync(IReadOnlyList<MailItem> list, DateTimeOffset until, CancellationToken ct = default) {
     long ms = until.ToUnixTimeMilliseconds();
     foreach (var group in list.Where(m => m.Uid != null)
-      .GroupBy(m => (m.Mailbox.ToLowerInvariant(), m.Folder, own: IsOwn(m.Mailbox) && m.HubId == null))) {
+      .GroupBy(m => (mailbox: m.Mailbox.ToLowerInvariant(), m.Folder, own: IsOwn(m.Mailbox) && m.HubId == null))) {
       var uids = new JsonArray();
       foreach (var m in group) uids.Add(m.Uid);
       if (group.Key.own) {
@@ -512,7 +512,7 @@ public sealed class MailApi {
           new JsonObject { ["mailbox"] = group.Key.Folder, ["uids"] = uids, ["wakeAt"] = ms }, ct)
           .ConfigureAwait(false);
       } else {
-        await CallAsync(HttpMethod.Post, "/hub/box/" + Enc(group.Key.Item1) + "/snooze",
+        await CallAsync(HttpMethod.Post, "/hub/box/" + Enc(group.Key.mailbox) + "/snooze",
           new JsonObject { ["folder"] = group.Key.Folder, ["uids"] = uids, ["until"] = ms }, ct)
           .ConfigureAwait(false);
       }
