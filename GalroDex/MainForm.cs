@@ -438,13 +438,11 @@ internal sealed class MainForm : Form
                 Held(new ApiException(403, "pending_" + me.Pending));
             }
 
-            List<MailFolder> own = await _api.FoldersAsync(Account);
-            _own = own;
+            _own = await _api.FoldersAsync(Account);
 
             try
             {
-                HubSummary hub = await _api.HubSummaryAsync();
-                _hub = hub;
+                _hub = await _api.HubSummaryAsync();
             }
             catch (ApiException e) when (e.Status == 404)
             {
@@ -453,8 +451,7 @@ internal sealed class MainForm : Form
 
             try
             {
-                List<Delegation> helping = await _api.HelpingAsync();
-                _helping = helping;
+                _helping = await _api.HelpingAsync();
                 _readOnly.Clear();
                 foreach (Delegation d in _helping.Where(x => !x.CanSend))
                 {
@@ -809,8 +806,7 @@ internal sealed class MainForm : Form
         }
         try
         {
-            List<MailFolder> f = await _api.FoldersAsync(mailbox);
-            _linked[mailbox] = f;
+            _linked[mailbox] = await _api.FoldersAsync(mailbox);
             ApplySidebar();
             SaveSnapshot();
         }
@@ -1139,12 +1135,10 @@ internal sealed class MainForm : Form
         await Task.Delay(1500);
         try
         {
-            List<MailFolder> own = await _api.FoldersAsync(Account);
-            _own = own;
+            _own = await _api.FoldersAsync(Account);
             if (_hub.Enabled)
             {
-                HubSummary hub = await _api.HubSummaryAsync();
-                _hub = hub;
+                _hub = await _api.HubSummaryAsync();
             }
             ApplySidebar();
         }

@@ -94,7 +94,7 @@ public static class MailText
     /// </summary>
     public static string OriginalForQuote(string html, string host)
     {
-        var q = Regex.Replace(
+        return Regex.Replace(
             Regex.Replace(UnwrapSafeLinks(html ?? "", host), @"<img\b[^>]*\bsrc\s*=\s*([""'])/app/api/[^""']*\1[^>]*>", "", RegexOptions.IgnoreCase),
             @"<img\b[^>]*>",
             m =>
@@ -107,7 +107,6 @@ public static class MailText
                     "src=\"" + alt.Groups[2].Value + "\"", RegexOptions.IgnoreCase);
             },
             RegexOptions.IgnoreCase);
-        return q;
     }
 
     public static string WhenText(long ms)

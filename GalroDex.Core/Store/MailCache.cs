@@ -131,7 +131,7 @@ public sealed class MailCache
             foreach (var (key, items) in _lists.ToList())
             {
                 if (!items.Any(x => x.SameAs(m))) continue;
-                var next = items.Select(x => x.SameAs(m) ? change(x.Copy()) : x).Where(x => x != null).Cast<MailItem>().ToList();
+                var next = items.Select(x => x.SameAs(m) ? change(x.Copy()) : x).Where(x => x != null).ToList();
                 _lists[key] = next;
                 changed.Add((key, next));
             }
