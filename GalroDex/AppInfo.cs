@@ -4,7 +4,7 @@ namespace GalroDex.App;
 
 /// <summary>
 /// Runtime identity and well-known locations. Data paths live under
-/// %LOCALAPPDATA%\MailOfficially, where we keep session.dat, settings.json, logs, the cache and the
+/// %LOCALAPPDATA%\GalroDex, where we keep session.dat, settings.json, logs, the cache and the
 /// WebView2 user data folder.
 ///
 /// "Version" is read from the assembly metadata (major.minor.build).
@@ -16,7 +16,7 @@ internal static class AppInfo
     public const string ExeName = "GalroDex.exe";
 
     /// <summary>Mail host.</summary>
-    public const string Host = "https://webclient.example";
+    public const string Host = GalroDex.Core.Api.MailApi.DefaultHost;
     public const string WebMail = Host + "/app/";
     public const string TermsUrl = Host + "/app/terms";
 

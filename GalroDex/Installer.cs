@@ -60,13 +60,13 @@ internal static class Installer
         {
             using var k = Registry.CurrentUser.CreateSubKey(UninstallKey)!;
             k.SetValue("DisplayName", "GalroDex");
-            k.SetValue("Publisher", "MelvaFen Inc");
+            k.SetValue("Publisher", AppInfo.Publisher);
             k.SetValue("DisplayVersion", AppInfo.Version);
             k.SetValue("DisplayIcon", $"\"{exe}\",0");
             k.SetValue("InstallLocation", AppInfo.InstallDir);
             k.SetValue("UninstallString", $"\"{exe}\" --uninstall");
             k.SetValue("QuietUninstallString", $"\"{exe}\" --uninstall --quiet");
-            k.SetValue("URLInfoAbout", "https://galrodex.example/app/");
+            k.SetValue("URLInfoAbout", AppInfo.WebMail);
             k.SetValue("NoModify", 1, RegistryValueKind.DWord);
             k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             try { k.SetValue("EstimatedSize", (int)(new FileInfo(exe).Length / 1024), RegistryValueKind.DWord); } catch { }

@@ -387,7 +387,7 @@ internal sealed class MainForm : Form
 
     private async Task StartAsync()
     {
-        _heldBanner.Act += () => OpenUrl("https://galrodex.com/app/");
+        _heldBanner.Act += () => OpenUrl(AppInfo.WebMail);
 
         SidebarSnapshot? snap = _cache.Sidebar();
         if (snap is not null)
