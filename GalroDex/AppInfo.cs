@@ -21,7 +21,7 @@ internal static class AppInfo
     public const string TermsUrl = Host + "/app/terms";
 
     /// <summary>The webmail every MailApi talks to: GALRODEX_HOST when it is set, else MailApi's own default.</summary>
-    public static string ApiHost => Environment.GetEnvironmentVariable("GALRODEX_HOST") is { Length: > 0 } h ? h : GalroDex.Core.Api.MailApi.DefaultHost;
+    public static string ApiHost => Environment.GetEnvironmentVariable("GALRODEX_HOST") is { Length: > 0 } h ? h : Host;
 
     public static string Version
     {
