@@ -609,6 +609,7 @@ internal sealed class MainForm : Form
             _next = page.Next;
             List<MailItem> items = MergeTop(_list.Items, page.Items, keepOlder: !userAction);
             _list.Loading = false;
+            _list.Invalidate();
             _list.SetItems(items, keepSelection: true);
             Learn(items);
             _cache.SaveList(key, items);
