@@ -231,7 +231,7 @@ public static class MailText
         var c = CultureInfo.CurrentCulture;
         if (d.Date == n.Date) return Time(d, c);
         if (d.Date == n.Date.AddDays(-1)) return "Yesterday";
-        if (d > n.AddDays(-6)) return d.ToString("dddd", c); // strictly within six days
+        if (d.Date > n.Date.AddDays(-6)) return d.ToString("dddd", c); // strictly within six days
         if (d.Year == n.Year) return d.ToString("d MMM", c);
         return d.ToString("d MMM yyyy", c);
     }

@@ -127,9 +127,11 @@ public sealed class MailCache
     public void UpdateEverywhere(MailItem m, Func<MailItem, MailItem> change)
     {
         var changed = new List<(string Key, List<MailItem> Items)>();
+        var loaded = new HashSet<string>();
         lock (_lock)
             foreach (var (key, items) in _lists.ToList())
             {
+                loaded.Add(FileFor("lists", key));
                 if (!items.Any(x => x.SameAs(m))) continue;
                 var next = items.Select(x => x.SameAs(m) ? change(x.Copy()) : x).Where(x => x != null).ToList();
                 _lists[key] = next;
@@ -137,6 +139,15 @@ public sealed class MailCache
             }
         foreach (var (key, next) in changed)
             if (Keeps(key)) Write(FileFor("lists", key), next);
+        // Lists on disk that this session has not opened yet.
+        string dir = Path.Combine(_dir, "lists");
+        if (!Directory.Exists(dir)) return;
+        foreach (var file in Directory.GetFiles(dir, "*.bin").Where(f => !loaded.Contains(f)))
+        {
+            var items = Read<List<MailItem>>(file);
+            if (items == null || !items.Any(x => x.SameAs(m))) continue;
+            Write(file, items.Select(x => x.SameAs(m) ? change(x.Copy()) : x).Where(x => x != null).ToList());
+        }
     }
 
     public static string BodyKey(MailItem m) => m.Key;

@@ -47,7 +47,9 @@ public sealed class MailWatcher : IDisposable
 
     public void Start()
     {
+        var old = _loop;
         Stop();
+        old?.Wait();   // the old loop is done with the tracker and the counts before they are reset
         _tracker.Reset();
         _inbox = null;
         _hubUnread = null;

@@ -58,6 +58,15 @@ public class RuleTests
     }
 
     [Fact]
+    public void ListDatesGoByLocalDay()
+    {
+        var now = new DateTimeOffset(new DateTime(2026, 12, 12, 10, 0, 0, DateTimeKind.Local));
+        long At(int day, int hour) => new DateTimeOffset(new DateTime(2026, 12, day, hour, 0, 0, DateTimeKind.Local)).ToUnixTimeMilliseconds();
+        Assert.Equal(new DateTime(2026, 12, 6).ToString("d MMM"), MailText.ShortDate(At(6, 20), now));
+        Assert.Equal(new DateTime(2026, 12, 7).ToString("dddd"), MailText.ShortDate(At(7, 8), now));
+    }
+
+    [Fact]
     public void SafeFileNames()
     {
         Assert.Equal("a_b_c_.txt", MailText.SafeFileName("a/b:c?.txt", "f"));
@@ -151,6 +160,10 @@ public class RuleTests
             cache.SaveList("all|", [m.Copy()]);
             cache.UpdateEverywhere(m, x => { x.Seen = true; return x; });
             Assert.True(new MailCache(dir, new PlainProtector()).List("all|")!.Single().Seen);
+            var later = new MailCache(dir, new PlainProtector());
+            later.List("inbox|");
+            later.UpdateEverywhere(m, x => { x.Flagged = true; return x; });
+            Assert.True(new MailCache(dir, new PlainProtector()).List("all|")!.Single().Flagged);
             cache.UpdateEverywhere(m, _ => null);
             Assert.Equal(["u2"], cache.List("inbox|")!.Select(x => x.Key));
 
