@@ -302,7 +302,7 @@ internal sealed partial class ComposeForm : Form
 
                 if (kv.Length != 2) continue;
 
-                var v = Uri.UnescapeDataString(kv[1].Replace("+", " "));
+                var v = Uri.UnescapeDataString(kv[1]);
 
                 switch (kv[0].ToLowerInvariant())
 
@@ -597,6 +597,8 @@ internal sealed partial class ComposeForm : Form
     {
 
         _atts.SuspendLayout();
+
+        foreach (var c in _atts.Controls.Cast<Control>().ToList()) c.Dispose();
 
         _atts.Controls.Clear();
 

@@ -138,6 +138,7 @@ internal sealed class ReaderPane : Surface
         _header.Subject = $"{items.Count} emails selected";
         SetTools(readOnly, many: true, seen: items.All(x => x.Seen), flagged: items.All(x => x.Flagged));
         _warn.Hide(); _images.Hide();
+        foreach (var c in _atts.Controls.Cast<Control>().ToList()) c.Dispose();
         _atts.Controls.Clear(); _atts.Visible = false;
         _body.Clear();
     }
@@ -186,6 +187,7 @@ internal sealed class ReaderPane : Surface
         else _images.Hide();
 
         _atts.SuspendLayout();
+        foreach (var c in _atts.Controls.Cast<Control>().ToList()) c.Dispose();
         _atts.Controls.Clear();
         foreach (var a in f.Attachments)
         {

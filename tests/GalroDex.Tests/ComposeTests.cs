@@ -108,8 +108,10 @@ public class ComposeTests
         Assert.Equal(["a.pdf  (3 B)"], await Ui.Get(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).Select(b => b.Text).ToList()));
         await Ui.Run(() => Desk.Call(f, "AddFiles", (object)new[] { big }));
         Assert.Equal("That's too big. Keep attachments under 25 MB in total.", await Ui.Get(() => Status(f)));
-        await Ui.Run(() => Desk.Click(Desk.Button(f, "a.pdf  (3 B)")));
+        var chip = await Ui.Get(() => Desk.Button(f, "a.pdf  (3 B)"));
+        await Ui.Run(() => Desk.Click(chip));
         Assert.Empty(await Ui.Get(() => Desk.All<MoButton>(f).Where(b => b.Text.Contains("(")).ToList()));
+        Assert.True(await Ui.Get(() => chip.IsDisposed));
     }
 
     [Fact]
@@ -169,11 +171,11 @@ public class ComposeTests
     {
         var (desk, main) = await Desk.SignedInAsync();
         using var _ = desk;
-        var f = await OpenAsync(() => main.Compose(ComposeKind.New, mailto: "mailto:kim@contoso.test?subject=Order%201042&cc=raj@fabrikam.test&body=Hello+Kim"));
+        var f = await OpenAsync(() => main.Compose(ComposeKind.New, mailto: "mailto:kim@contoso.test?subject=Order%201042&cc=raj+orders@fabrikam.test&body=Hello%20Kim"));
         await Ui.Run(() =>
         {
             Assert.Equal("kim@contoso.test", Desk.Box(f, "To").Text);
-            Assert.Equal("raj@fabrikam.test", Desk.Box(f, "Cc").Text);
+            Assert.Equal("raj+orders@fabrikam.test", Desk.Box(f, "Cc").Text);
             Assert.True(Desk.Box(f, "Cc").Visible);
             Assert.Equal("Order 1042", Desk.Box(f, "Subject").Text);
             Assert.StartsWith("Hello Kim\r\n", Editor(f).Text);

@@ -147,6 +147,10 @@ public class ReadingTests
         Assert.Empty(Directory.GetFiles(temp, "setup.exe", SearchOption.AllDirectories).Except(before));
         Assert.Contains("is a program or script", Dialogs.LastText);
 
+        var chip = await Ui.Get(() => Desk.Button(main, "plan.txt  (40 B)"));
+        await Desk.Choose(main, "Spring offers");
+        Assert.True(await Ui.Get(() => chip.IsDisposed));
+
         desk.Stand.Server.Dispose();
         await Ui.Run(() => Desk.CallAsync(main, "SaveAttachmentAsync", shown, shown.Attachments[0], true));
         Assert.NotNull(await Ui.Get(() => Desk.Shown(main, "No connection to GalroDex")));
